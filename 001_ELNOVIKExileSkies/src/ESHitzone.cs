@@ -77,7 +77,7 @@ namespace ELNOVIK.ExileSkies
 		//-------------------------------------------------------------------------
 		public byte GetIndex()
 		{
-			return 0;
+			return this.index;
 		}
 		//-------------------------------------------------------------------------
 		public void ApplyDamage(ushort damage, ESShip aggressor)

@@ -17,6 +17,7 @@ namespace ELNOVIK.ExileSkies
 		LOGOUT						=	100,
 		TIMEOUT						=	101,
 		APP_ENTERED_BG				=	102,
-		DISCONNECT					=	103
+		DISCONNECT					=	103,
+		__CURSE						=	255
 	}
 }

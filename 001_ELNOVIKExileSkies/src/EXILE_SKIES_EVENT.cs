@@ -17,6 +17,8 @@ namespace ELNOVIK.ExileSkies
 		LEVEL_UP =								13,
 		BOT_JOIN =								15,
 		BOT_LEAVE =								16,
+		NPC_DO_SPAWN_MINION =					17,
+		NPC_SERVER_REPORT =						18,
 		ENERGY_SPHERE_GROW_SPAWN =				20,
 		ENERGY_SPHERE_GROW_COMPLETE =			21,
 		ENERGY_SPHERE_DROP = 					25,

@@ -123,14 +123,14 @@ namespace DRAVOLIN.Memory {
 			// A busy worker normally refuses and counts the refusal. Only when
 			// doLockPreventionChecks is true and UNRESERVABLE_CHECKS_LIMIT (20) refusals have
 			// piled up is a non-vacant worker taken over anyway.
-			if (state != MemoryWorker.WORKER_STATE.VACANT) {
+			if (state != WORKER_STATE.VACANT) {
 				if (doLockPreventionChecks == false || currentUnreservableCount < UNRESERVABLE_CHECKS_LIMIT) {
 					currentUnreservableCount++;
 					return false;
 				}
 			}
 
-			state = MemoryWorker.WORKER_STATE.RESERVED;
+			state = WORKER_STATE.RESERVED;
 			// The refusal count restarts on every successful reservation, so the limit counts
 			// consecutive refusals only.
 			currentUnreservableCount = 0;
@@ -159,7 +159,7 @@ namespace DRAVOLIN.Memory {
 				Array.Clear (workBuffer, 0, maxBufferSize);
 			}
 
-			state = MemoryWorker.WORKER_STATE.VACANT;
+			state = WORKER_STATE.VACANT;
 		}
 
 		/// <summary>
@@ -174,6 +174,12 @@ namespace DRAVOLIN.Memory {
 		private int seek = 0;
 
 		public Int32 Seek {
+			get {
+				return seek;
+			}
+		}
+
+		public Int32 SeekEnd {
 			get {
 				return seek;
 			}

@@ -15,7 +15,7 @@ namespace DRAVOLIN.Memory
         /// becomes 32. If the buffer runs out, indexing throws before SetSeek and Seek stays
         /// unchanged.
         /// </summary>
-        public static void WriteVec3(MemoryWorker worker, Vector3 vec3)
+        public static void WriteVec3(this MemoryWorker worker, Vector3 vec3)
         {
             // Storing the vector exposes its float bytes through the overlapping byte fields.
             uniVec3.value = vec3;
@@ -38,7 +38,7 @@ namespace DRAVOLIN.Memory
         /// <summary>
         /// Reads the 12 bytes at Seek and advances it the same way.
         /// </summary>
-        public static Vector3 ReadVec3(MemoryWorker worker)
+        public static Vector3 ReadVec3(this MemoryWorker worker)
         {
             int index = worker.Seek;
             uniVec3.x0 = worker.Buffer[index++];

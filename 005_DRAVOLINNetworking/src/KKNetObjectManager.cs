@@ -177,7 +177,7 @@ namespace DRAVOLIN.Networking
         /// <summary>
         /// Allocates new object from template and assigns it a free objectId
         /// </summary>
-        public KKNetObject AllocateObject (Transform parent, ushort assetId, Vector3 position, Quaternion rotation, KKOwner owner)
+        public KKNetObject AllocateObject (Transform parent, ushort assetId, Vector3 position, Quaternion rotation, KKOwner owner = null)
         {
             KKNetObject template			= GetTemplateByAssetID(assetId);
             if (template == null) return null;
@@ -277,7 +277,7 @@ namespace DRAVOLIN.Networking
         /// Always results in new object instance allocation - should be used ONLY when a new object appears on the clients machine.
         /// Ignores already allocated objects by ID
         /// </summary>
-        public KKNetObject AllocateObjectWithData (Transform parent, ushort assetId, ushort objectId, Vector3 position, Quaternion rotation, KKOwner owner)
+        public KKNetObject AllocateObjectWithData (Transform parent, ushort assetId, ushort objectId, Vector3 position, Quaternion rotation, KKOwner owner = null)
         {
             KKNetObject template			= GetTemplateByAssetID(assetId);
             if (template == null)

@@ -75,13 +75,13 @@ namespace DRAVOLIN.Networking
 				// 0x82 is a single final binary frame, 0x02 the first fragment, 0x80 the final
 				// continuation and 0x00 a middle continuation.
 				if (iLoopChunk == 1 && iChunkCount == 1) 
-					worker.WriteToScratch(0x82);
+					worker.WriteToScratch((byte)0x82);
 				else if (iLoopChunk == 1 && iChunkCount > 1) 
-					worker.WriteToScratch(0x02);
+					worker.WriteToScratch((byte)0x02);
 				else if (iLoopChunk == iChunkCount) 
-					worker.WriteToScratch(0x80);
+					worker.WriteToScratch((byte)0x80);
 				else if (iLoopChunk > 1) 
-					worker.WriteToScratch(0x00);
+					worker.WriteToScratch((byte)0x00);
 
 				// Lengths below 126 fit in 7 bits. Lengths from 126 to 65535 use marker 126 plus a
 				// 16-bit big-endian length. Anything larger uses marker 127 plus a 64-bit length.

@@ -67,7 +67,7 @@ namespace ELNOVIK.ExileSkies
         {
             if(isPaused && Controller<UIController>.Instance.World != null)
             {
-                Controller<UIController>.Instance.leftReason = EXILE_SKIES_DEATH_REASON.APP_PAUSED;
+                Controller<UIController>.Instance.leftReason = EXILE_SKIES_DEATH_REASON.APP_ENTERED_BG;
                 Controller<UIController>.Instance.DisconnectFromGameInstance();
             }
         }

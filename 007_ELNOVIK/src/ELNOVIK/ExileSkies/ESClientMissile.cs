@@ -1,4 +1,3 @@
-using ELNOVIK.LightSource;
 using UnityEngine;
 
 namespace ELNOVIK.ExileSkies {

@@ -62,14 +62,14 @@ namespace ELNOVIK.ExileSkies {
 
         public override void OnDisconnect(){
             if (Controller<UIController>.Instance.leftReason == ((EXILE_SKIES_DEATH_REASON)0)) { 
-                Controller<UIController>.Instance.leftReason = (EXILE_SKIES_DEATH_REASON.CONNECTION_LOST);
+                Controller<UIController>.Instance.leftReason = (EXILE_SKIES_DEATH_REASON.DISCONNECT);
             }
             Controller<UIController>.Instance.DisconnectFromGameInstance();
         }
 
         protected override void CompileClientData(MemoryWorker worker){ //mark esclient as ready
             worker.SetSeek(0);
-            worker.Write((byte)EXILE_SKIES_MESSAGE.ESCLIENT_READY);
+            worker.Write((byte)EXILE_SKIES_MESSAGE.CLIENT_INFO);
             worker.Write(ui.LobbyUI.plUsername);
             worker.Write((byte)rand.Next(0,255)); //custom id
             client.Send(worker);
@@ -148,7 +148,7 @@ namespace ELNOVIK.ExileSkies {
                 // seconds with no server message end the session. WaitForSecondsRealtime keeps
                 // counting when Time.timeScale is zero.
                 if ((++timeoutSeconds) >= 3) {
-                    Controller<UIController>.Instance.leftReason = (EXILE_SKIES_DEATH_REASON.CONNECTION_TIMEOUT);
+                    Controller<UIController>.Instance.leftReason = (EXILE_SKIES_DEATH_REASON.TIMEOUT);
                     Controller<UIController>.Instance.DisconnectFromGameInstance();
                     break;
                 }
@@ -271,20 +271,20 @@ namespace ELNOVIK.ExileSkies {
         /// </summary>
         private void ProcessEvent(EXILE_SKIES_EVENT eventType, MemoryWorker worker, int eventLength) {
             switch (eventType) {
-                case EXILE_SKIES_EVENT.KEEP_ALIVE: {
+                case EXILE_SKIES_EVENT.SYNC: {
                         objectManager.CheckObjects(worker);
                         break;
                     }
-                case EXILE_SKIES_EVENT.MESSAGE_SHOW: {
+                case EXILE_SKIES_EVENT.MESSAGE: {
                         var message = worker.ReadString();
                         Controller<UIController>.Instance.BattleUI.ShowInGameMessage(message, 3);
                         break;
                     }
-                case EXILE_SKIES_EVENT.OBJECT_SYNC: {
+                case EXILE_SKIES_EVENT.DYNAMIC_OBJECTS_UPDATE: {
                         objectManager.UnpackDynamicObjects(worker);
                         break;
                     }
-                case EXILE_SKIES_EVENT.AGGRESSOR_SYNC: {
+                case EXILE_SKIES_EVENT.TARGET_TAG: {
                         // The pair count is derived from the event length. Example: a 12-byte
                         // event holds 3 host/target pairs. A length that is not a multiple of 4
                         // leaves the remainder unread.
@@ -304,7 +304,7 @@ namespace ELNOVIK.ExileSkies {
                         }
                         break;
                     }
-                case EXILE_SKIES_EVENT.PLAYER_JOINED: {
+                case EXILE_SKIES_EVENT.PLAYER_JOIN: {
                         ushort nsOwn = worker.ReadUInt16();
                         ushort nsObj = worker.ReadUInt16();
                         Vector3     spawnPos = worker.ReadVec3();
@@ -325,7 +325,7 @@ namespace ELNOVIK.ExileSkies {
                         ownerManager.AddOwnerToList(owner);
                         break;
                     }
-                case EXILE_SKIES_EVENT.PLAYER_QUIT: {
+                case EXILE_SKIES_EVENT.PLAYER_LEAVE: {
                         int ownerId = worker.ReadInt32();
                         var owner = ownerManager.GetOwnerById(ownerId);
                         if (owner == null) {
@@ -334,7 +334,7 @@ namespace ELNOVIK.ExileSkies {
                         ownerManager.RemoveOwner(owner);
                         break;
                     }
-                case EXILE_SKIES_EVENT.PLAYERS_STATUS_UPDATE:
+                case EXILE_SKIES_EVENT.OWNERS_STATS_UPDATE:
                     ushort statsCount = worker.ReadUInt16();
                     for (int i = 0; i < statsCount; i++) {
                         int targetOwnerId   = worker.ReadInt32();
@@ -351,7 +351,7 @@ namespace ELNOVIK.ExileSkies {
                         }
                     }
                     break;
-                case EXILE_SKIES_EVENT.SHIP_LEVELED_UP:
+                case EXILE_SKIES_EVENT.LEVEL_UP:
                   
                     ushort oldShipObjId   = worker.ReadUInt16();
                     ushort newShipObjId   = worker.ReadUInt16();
@@ -410,7 +410,7 @@ namespace ELNOVIK.ExileSkies {
                     }
 
                     break;
-                case EXILE_SKIES_EVENT.ENERGYSPHERE_GROW_START: {
+                case EXILE_SKIES_EVENT.ENERGY_SPHERE_GROW_SPAWN: {
                         ushort amount = worker.ReadUInt16();
                         for (int i = 0; i < amount; i++) {
                             ushort sphereObjectId   = worker.ReadUInt16();
@@ -438,7 +438,7 @@ namespace ELNOVIK.ExileSkies {
                         }
                         break;
                     }
-                case EXILE_SKIES_EVENT.ENERGYSPHERE_GROW: {
+                case EXILE_SKIES_EVENT.ENERGY_SPHERE_GROW_COMPLETE: {
                         ushort amount = worker.ReadUInt16();
                         for(int i = 0; i < amount; i++) {
                             ushort sphereObjectId = worker.ReadUInt16();
@@ -452,7 +452,7 @@ namespace ELNOVIK.ExileSkies {
                         }
                         break;
                     }
-                case EXILE_SKIES_EVENT.ENERGYSPHERE_RAPIDGROW: {
+                case EXILE_SKIES_EVENT.ENERGY_SPHERE_DROP: {
                         ushort sphereObjectId = worker.ReadUInt16();
                         ushort sphereAssetId  = worker.ReadUInt16();
                         Vector3 spherePos     = worker.ReadVec3();
@@ -468,7 +468,7 @@ namespace ELNOVIK.ExileSkies {
 
                     break;
                 }
-                case EXILE_SKIES_EVENT.ENERGYSPHERE_CONSUME:
+                case EXILE_SKIES_EVENT.ENERGY_SPHERE_CONSUME:
                     ushort consumerObjectCount = worker.ReadUInt16();
                     for(int i = 0; i < consumerObjectCount; i++) {
                         ushort consumerObjectId = worker.ReadUInt16();
@@ -497,7 +497,7 @@ namespace ELNOVIK.ExileSkies {
                     }
                    
                     break;
-                case EXILE_SKIES_EVENT.ENERGYSPHERE_DESPAWN:
+                case EXILE_SKIES_EVENT.ENERGY_SPHERE_DESPAWN:
                     ushort amount1 = worker.ReadUInt16();
                     for(int i = 0; i < amount1; i++) {
                         ushort sphereObjectId = worker.ReadUInt16();
@@ -510,7 +510,7 @@ namespace ELNOVIK.ExileSkies {
                         }
                     }
                     break;
-                case EXILE_SKIES_EVENT.SHIP_HEATUP: {
+                case EXILE_SKIES_EVENT.HEAT_UPDATE: {
                         // Same layout as AGGRESSOR_SYNC: 4 bytes per object/heat pair, count
                         // derived from the length.
                         var n = eventLength / 4; //ushort bytes x2 = 4 bytes
@@ -526,7 +526,7 @@ namespace ELNOVIK.ExileSkies {
                         }
                         break;
                 }
-                case EXILE_SKIES_EVENT.SHIP_OVERHEAT_STATUS: {
+                case EXILE_SKIES_EVENT.OVERHEAT_UPDATE: {
                         var objectId = worker.ReadUInt16();
                         var isActivated = worker.ReadByte() == 1;
 
@@ -539,7 +539,7 @@ namespace ELNOVIK.ExileSkies {
 
                         break;
                 }
-                case EXILE_SKIES_EVENT.SHIP_BOOST_STATUS: {
+                case EXILE_SKIES_EVENT.BOOST_STATUS_UPDATE: {
                         var objectId = worker.ReadUInt16();
                         var isActivated = worker.ReadByte() == 1;
 
@@ -555,7 +555,7 @@ namespace ELNOVIK.ExileSkies {
 
                     break;
                 }
-                case EXILE_SKIES_EVENT.SHIP_HP_SYNC: {
+                case EXILE_SKIES_EVENT.HP_UPDATE: {
                         // 4 bytes per object/HP pair. Example: a 20-byte event updates 5 ships.
                         var n = eventLength / 4;
                         for (int i = 0; i < n; i++) {
@@ -573,7 +573,7 @@ namespace ELNOVIK.ExileSkies {
                         }
                     break;
                 }
-                case EXILE_SKIES_EVENT.SHIP_DEAD: {
+                case EXILE_SKIES_EVENT.SHIP_EXPLOSION: {
                         ushort death_ObjectId         = worker.ReadUInt16();
                         byte  death_ReasonCode        = worker.ReadByte();
                         int   death_AggressorOwnerId  = worker.ReadInt32();
@@ -616,7 +616,7 @@ namespace ELNOVIK.ExileSkies {
                     }
                     break;
                 #region NPC
-                case EXILE_SKIES_EVENT.NPC_JOINED: {
+                case EXILE_SKIES_EVENT.BOT_JOIN: {
                         int     playerOwnerId       =  worker.ReadInt32();
                         string  playerName          =  worker.ReadString();
                         ushort  playerAssetId       =  worker.ReadUInt16();
@@ -645,7 +645,7 @@ namespace ELNOVIK.ExileSkies {
 
                         break;
                 }
-                case EXILE_SKIES_EVENT.NPC_LEFT: {
+                case EXILE_SKIES_EVENT.BOT_LEAVE: {
                         int          botOwnerId    = worker.ReadInt32();
                         var deathReason = (EXILE_SKIES_DEATH_REASON)worker.ReadByte();
                         KKOwner botOwner = ownerManager.GetOwnerByIdPassive(botOwnerId);
@@ -674,7 +674,7 @@ namespace ELNOVIK.ExileSkies {
                     //obsolete not gonna be used
                     break;
                 }
-                case EXILE_SKIES_EVENT.SHIP_CANNON_CHARGE_STATUS_CHANGE: { 
+                case EXILE_SKIES_EVENT.CANNON_RELOAD: { 
                         ushort cannonChargeShipObjectId     = worker.ReadUInt16();
                         // A 1 means the cannon is reloading; the reload sound plays when reloading
                         // ends.
@@ -696,7 +696,7 @@ namespace ELNOVIK.ExileSkies {
                         }
                     break;
                 }
-                case EXILE_SKIES_EVENT.SHIP_SHOOT_CANNON: { //other clients receive this
+                case EXILE_SKIES_EVENT.SHOOT_RESULT: { //other clients receive this
                         ushort shooterObjectId = worker.ReadUInt16();
                         byte cannonIndex = worker.ReadByte();
                         ushort targetObjectId = worker.ReadUInt16();
@@ -729,7 +729,7 @@ namespace ELNOVIK.ExileSkies {
 
                     break;
                 }
-                case EXILE_SKIES_EVENT.SHIP_MISSILE_CHARGE_STATUS_CHANGE: { //other clients receive this
+                case EXILE_SKIES_EVENT.MISSILE_RELOAD: { //other clients receive this
                         ushort shipObjectId     = worker.ReadUInt16();
                         //received by the player ship to alert it to the emptiness of the magazine, which may cause a visual cue
                         bool   isOnMissileReload = worker.ReadByte() == 1 ? true : false;
@@ -746,7 +746,7 @@ namespace ELNOVIK.ExileSkies {
                         }
                     break;
                 }
-                case EXILE_SKIES_EVENT.SHIP_MISSILE_LAUNCH: {
+                case EXILE_SKIES_EVENT.MISSILE_LAUNCH: {
                         ushort shooterObjectId      = worker.ReadUInt16();
                         ushort targetObjectId       = worker.ReadUInt16();
                         ushort missileObjectId      = worker.ReadUInt16();
@@ -779,7 +779,7 @@ namespace ELNOVIK.ExileSkies {
                         }
                     break;
                 }
-                case EXILE_SKIES_EVENT.SHIP_MISSILE_HIT: {
+                case EXILE_SKIES_EVENT.MISSILE_HIT: {
                         ushort missileObjectId      = worker.ReadUInt16();
                         Vector3     impactPos   = worker.ReadVec3();
                         Quaternion  impactRot   = Quaternion.Euler(worker.ReadVec3());
@@ -795,7 +795,7 @@ namespace ELNOVIK.ExileSkies {
                         }
                     break;
                     }
-                case EXILE_SKIES_EVENT.SHIP_MISSILE_TIMEOUT: {
+                case EXILE_SKIES_EVENT.MISSILE_TIMEOUT: {
                         ushort missileObjectId      = worker.ReadUInt16();
                         KKNetObject missileObj = objectManager.GetObjectByIdPassively(missileObjectId);
                         if(missileObj != null) {
@@ -910,21 +910,21 @@ namespace ELNOVIK.ExileSkies {
             int senderId = worker.senderIdTag;
             try { 
                 switch (messageType) {
-                    case EXILE_SKIES_MESSAGE.ESCLIENT_SERVERDATA_ACK: {
+                    case EXILE_SKIES_MESSAGE.ACK_CHL: {
                             ParseACKAndReply(worker);
                             break;
                         }
-                    case EXILE_SKIES_MESSAGE.ESCLIENT_REQUEST_CLIENTDATA: {
+                    case EXILE_SKIES_MESSAGE.ACK_RESULT: {
                             CompileClientData(worker);
                             break;
                         }
-                    case EXILE_SKIES_MESSAGE.ESCLIENT_REQUEST_PARSE_SERVERDATA: {
+                    case EXILE_SKIES_MESSAGE.SERVER_INFO: {
                             ParseServerData(worker);
                             break;
                         }
-                    case EXILE_SKIES_MESSAGE.ESCLIENT_READY:
+                    case EXILE_SKIES_MESSAGE.CLIENT_INFO:
                         break;
-                    case EXILE_SKIES_MESSAGE.ESCLIENT_WORLD_DYN_PACKAGE: {
+                    case EXILE_SKIES_MESSAGE.EVENTS: {
                             ushort eventsAmount = worker.ReadUInt16();
 
                             // Each event carries its type byte and length. Known events are parsed

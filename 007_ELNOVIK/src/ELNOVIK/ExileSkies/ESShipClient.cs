@@ -2,7 +2,6 @@ using UnityEngine;
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using ELNOVIK.ExileSkies.Controllers;
 
 namespace ELNOVIK.ExileSkies
 {
@@ -190,8 +189,8 @@ namespace ELNOVIK.ExileSkies
 
 			switch (layer)
 			{
-				case LAYER._LAND:
-				case LAYER._LAND2:
+				case LAYER.LAND:
+				case LAYER.LAND_BORDER:
 					//calculate client land collision on Tick()
 					//but display VFX always
 					Controller<EffectsController>.Instance.ShowEffect("LandCollision", collision.contacts[0].point);
@@ -209,7 +208,7 @@ namespace ELNOVIK.ExileSkies
 					}
 
 					break;
-				case LAYER._ESENEMY:
+				case LAYER.HITZONE:
 					//calculate ship and camera shake on Tick()
 					//but display VFX always
 					Controller<EffectsController>.Instance.ShowEffect("ShipCollision", collision.contacts[0].point);
@@ -241,8 +240,8 @@ namespace ELNOVIK.ExileSkies
 
 			switch (layer)
 			{
-				case LAYER._LAND:
-				case LAYER._LAND2:
+				case LAYER.LAND:
+				case LAYER.LAND_BORDER:
 					// Capped at 3, so the count sent per Tick stays bounded however many contact
 					// frames occur between ticks.
 					if (pendingLandCollisionTicks < 3)
@@ -255,7 +254,7 @@ namespace ELNOVIK.ExileSkies
 						onLandCollision();
 					}
 					break;
-				case LAYER._ESENEMY:
+				case LAYER.HITZONE:
 
 					// Enemy ships on this layer are expected to carry this component. Without it,
 					// the contact is skipped with a warning.

@@ -320,15 +320,15 @@ namespace ELNOVIK.ExileSkies
         {
             switch(type)
             {
-                case ENERGY_SPHERE_TYPE.YELLOW:
+                case ENERGY_SPHERE_TYPE.EXPERIENCE:
                     sfxCollection.Play("DragonBallYellow");
                     break;
                 
-                case ENERGY_SPHERE_TYPE.BLUE:
+                case ENERGY_SPHERE_TYPE.COOLDOWN:
                     sfxCollection.Play("DragonBallBlue");
                     break;
                 
-                case ENERGY_SPHERE_TYPE.GREEN:
+                case ENERGY_SPHERE_TYPE.HEALTH:
                     sfxCollection.Play("DragonBallGreen");
                     break;
             }

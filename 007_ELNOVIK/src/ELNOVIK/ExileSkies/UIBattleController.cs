@@ -302,7 +302,7 @@ namespace ELNOVIK.ExileSkies
         /// </summary>
         public void Disconnect()
         {
-            Controller<UIController>.Instance.leftReason = EXILE_SKIES_DEATH_REASON.VOLUNTARY;
+            Controller<UIController>.Instance.leftReason = EXILE_SKIES_DEATH_REASON.LOGOUT;
             Controller<UIController>.Instance.DisconnectFromGameInstance();
         }
         #endregion

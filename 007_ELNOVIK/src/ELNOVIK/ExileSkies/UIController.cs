@@ -8,7 +8,6 @@ namespace ELNOVIK.ExileSkies
     using DRAVOLIN.Networking.Client;
     using DRAVOLIN.Networking;
     using System.Text;
-    using ELNOVIK.MasterNetProtocol;
 
     [Serializable]
     public sealed class UIController : Controller<UIController>
@@ -68,7 +67,7 @@ namespace ELNOVIK.ExileSkies
         public UITutorialController TutorialCtrl => tutorialCtrl;
 
         [HideInInspector]
-        public EXILE_SKIES_DEATH_REASON leftReason = EXILE_SKIES_DEATH_REASON.NONE;
+        public EXILE_SKIES_DEATH_REASON leftReason = EXILE_SKIES_DEATH_REASON.UNKNOWN;
         [HideInInspector]
         public string aggressorName = string.Empty;
 
@@ -146,7 +145,7 @@ namespace ELNOVIK.ExileSkies
 
             isConnecting = true;
             lobbyUI.Hide();
-            leftReason = EXILE_SKIES_DEATH_REASON.NONE;
+            leftReason = EXILE_SKIES_DEATH_REASON.UNKNOWN;
 
             popupUI.Show(delegate()
             {
@@ -201,47 +200,47 @@ namespace ELNOVIK.ExileSkies
             string wMessage = string.Empty;
             switch(leftReason)
             {
-                case EXILE_SKIES_DEATH_REASON.DEAD_BY_ENEMY_CANNON:
+                case EXILE_SKIES_DEATH_REASON.CANNON_HIT:
                     wMessage = "Shot down by " + aggressorName + "'s cannons!";
                     break;
                 
-                case EXILE_SKIES_DEATH_REASON.DEAD_BY_ENEMY_MISSILE:
+                case EXILE_SKIES_DEATH_REASON.MISSILE_HIT:
                     wMessage = "Shot down by a missle from " + aggressorName + "!";
                     break;
 
-                case EXILE_SKIES_DEATH_REASON.DEAD_BY_ENGINE_DAMAGE:
+                case EXILE_SKIES_DEATH_REASON.ENGINE_MELTDOWN:
                     wMessage = "Ship destroyed by engine meltdown!";
                     break;
                 
-                case EXILE_SKIES_DEATH_REASON.DEAD_BY_ENGINE_OVERHEAT:
+                case EXILE_SKIES_DEATH_REASON.ENGINE_OVERHEAT_DAMAGE:
                     wMessage = "Ship destroyed from engine overheat!";
                     break;
 
-                case EXILE_SKIES_DEATH_REASON.DEAD_BY_GROUND_COLLISION:
+                case EXILE_SKIES_DEATH_REASON.LAND_COLLISION:
                     wMessage = "Ship destroyed by collision with the ground!";
                     break;
 
-                case EXILE_SKIES_DEATH_REASON.DEAD_BY_SHIP_COLLISION:
+                case EXILE_SKIES_DEATH_REASON.SHIP_COLLISION:
                     wMessage = "Ship crashed into " + aggressorName + "'s ship!";
                     break;
 
-                case EXILE_SKIES_DEATH_REASON.PLAYER_LEFT_GAME:
+                case EXILE_SKIES_DEATH_REASON.LOGOUT:
                     wMessage = "Back/Quit button pressed. Returning to main menu.";
                     break;
 
-                case EXILE_SKIES_DEATH_REASON.CONNECTION_TIMEOUT:
+                case EXILE_SKIES_DEATH_REASON.TIMEOUT:
                     wMessage = "Connection to the game server lost.";
                     break;
 
-                case EXILE_SKIES_DEATH_REASON.HIT_X_ENERGY_NODE:
+                case EXILE_SKIES_DEATH_REASON.EXP_DEDUCTION:
                     wMessage = "Ship ran out of yellow floating energy.";
                     break;
 
-                case EXILE_SKIES_DEATH_REASON.APP_PAUSED:
+                case EXILE_SKIES_DEATH_REASON.APP_ENTERED_BG:
                     wMessage = "The application was suspended. Returning to main menu.";
                     break;
 
-                case EXILE_SKIES_DEATH_REASON.GOT_KICKED:
+                case EXILE_SKIES_DEATH_REASON.DISCONNECT:
                     wMessage = "Got disconnected.";
                     break;
             }

@@ -401,7 +401,7 @@ namespace ELNOVIK.ExileSkies {
                 ofsTargetImage.gameObject.SetActive(false);
                 return;
             }
-            hitChance = ship.GetHitChance(tarWorldPos, ref weaponIndex);
+            hitChance = ship.GetHitChance(tarWorldPos, out weaponIndex);
             if (hitChance > 0f) {
                 Vector3 cannonPos = ship.GetGlobalPositionForWeapon(weaponIndex);
                 Vector3 cannonToTargetDir = mainTargetHitzone.GetGlobalPosition() - cannonPos;
@@ -582,7 +582,7 @@ namespace ELNOVIK.ExileSkies {
             }
             Controller<ESAnalytics>.Instance.cannonClicks++;
             Vector3 markPos = mainTargetHitzone.GetGlobalPosition();
-            hitChance = ship.GetHitChance(markPos, ref weaponIndex);
+            hitChance = ship.GetHitChance(markPos, out weaponIndex);
             Vector3 cannonPos = ship.GetGlobalPositionForWeapon(weaponIndex);
             Vector3 cannonToTargetDir = markPos - cannonPos;
             float cannonToTargetDist = Vector3.Distance(cannonPos, markPos);
