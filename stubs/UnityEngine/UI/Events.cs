@@ -1,0 +1,76 @@
+// Stand-in for the Unity engine (not Unity's code): UnityEvent and UnityAction.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine.Events
+{
+    public delegate void UnityAction();
+    public delegate void UnityAction<T0>(T0 arg0);
+
+    // Listeners added from code are runtime state: a cloned object starts with none.
+    [Serializable]
+    public class UnityEvent
+    {
+        [NonSerialized] private List<UnityAction> listeners;
+
+        public void AddListener(UnityAction call)
+        {
+            (listeners ?? (listeners = new List<UnityAction>())).Add(call);
+        }
+
+        public void RemoveListener(UnityAction call)
+        {
+            listeners?.Remove(call);
+        }
+
+        public void RemoveAllListeners()
+        {
+            listeners?.Clear();
+        }
+
+        public void Invoke()
+        {
+            if (listeners == null)
+            {
+                return;
+            }
+            foreach (UnityAction call in listeners.ToArray())
+            {
+                call();
+            }
+        }
+    }
+
+    [Serializable]
+    public class UnityEvent<T0>
+    {
+        [NonSerialized] private List<UnityAction<T0>> listeners;
+
+        public void AddListener(UnityAction<T0> call)
+        {
+            (listeners ?? (listeners = new List<UnityAction<T0>>())).Add(call);
+        }
+
+        public void RemoveListener(UnityAction<T0> call)
+        {
+            listeners?.Remove(call);
+        }
+
+        public void RemoveAllListeners()
+        {
+            listeners?.Clear();
+        }
+
+        public void Invoke(T0 arg0)
+        {
+            if (listeners == null)
+            {
+                return;
+            }
+            foreach (UnityAction<T0> call in listeners.ToArray())
+            {
+                call(arg0);
+            }
+        }
+    }
+}
