@@ -15,6 +15,8 @@ namespace Start
         {
             SceneBuilder.Build(StartSettings.FromArgs(args));
             StandIn.Paced = true;
+            // The scene settles (the lobby shows on its second frame) before the first command is read.
+            StandIn.RunSeconds(0.1f);
             var lines = new BlockingCollection<string>();
             var reader = new Thread(() =>
             {

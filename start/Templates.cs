@@ -119,7 +119,8 @@ namespace Start
             Set(ship, "thermalMass", (ushort)100);
             Set(ship, "maxTargetingDistance", 300f);
             Set(ship, "lockOnTime", 1f);
-            Set(ship, "forwardSpeed", 1f + 0.2f * level);
+            Set(ship, "forwardSpeed", 15f + 5f * level);
+            Set(ship, "yawSpeed", 30f);
             Set(ship, "boostSpeed", 2f);
             Set(ship, "boostAccelerationCurve", Curve(0f, 1f));
             Set(ship, "boostDeaccelerationCurve", Curve(0f, 1f));
@@ -198,8 +199,9 @@ namespace Start
         {
             GameObject ground = Obj("Ground", parent);
             ground.layer = (int)LAYER.LAND;
-            ground.transform.localPosition = new Vector3(0f, -10f, 0f);
-            Add<BoxCollider>(ground).size = new Vector3(4000f, 20f, 4000f);
+            // Deep, so a ship that flies into it stays in contact (the stand-in's bodies pass through colliders).
+            ground.transform.localPosition = new Vector3(0f, -100f, 0f);
+            Add<BoxCollider>(ground).size = new Vector3(4000f, 200f, 4000f);
             for (int side = 0; side < 4; side++)
             {
                 GameObject wall = Obj("Border" + side, parent);

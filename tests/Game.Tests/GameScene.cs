@@ -17,6 +17,7 @@ namespace Game.Tests
         public readonly string DataDir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
         public readonly StartSettings Settings = new StartSettings();
         public Scene Scene;
+        Server.StandInServer server;
         readonly StringWriter log = new StringWriter();
         readonly TextWriter console = Console.Out;
 
@@ -31,10 +32,43 @@ namespace Game.Tests
             StandIn.Reset();
             Scene = SceneBuilder.Build(Settings);
             StandIn.RunSeconds(1f);
+            server?.Start();
             return this;
         }
 
         public string Log => log.ToString();
+
+        /// <summary>
+        /// Starts the server stand-in in this process on free loopback ports, and points the scene's node
+        /// address and the connectivity check at its gateway. Call before Start.
+        /// </summary>
+        public Server.StandInServer Serve(Action<Server.Settings> configure = null)
+        {
+            var settings = new Server.Settings { HttpPort = Server.StandInServer.FreePort(), GamePort = Server.StandInServer.FreePort() };
+            configure?.Invoke(settings);
+            Settings.Node = "127.0.0.1:" + settings.HttpPort;
+            Environment.SetEnvironmentVariable("GAME_HOST_MAP", "www.google.com=" + Settings.Node);
+            server = new Server.StandInServer(settings);
+            return server;
+        }
+
+        /// <summary>
+        /// Runs frames in real time until the condition holds; false when the time runs out first.
+        /// </summary>
+        public static bool Until(Func<bool> condition, float seconds)
+        {
+            StandIn.Paced = true;
+            float end = Time.realtimeSinceStartup + seconds;
+            while (!condition())
+            {
+                if (Time.realtimeSinceStartup > end)
+                {
+                    return false;
+                }
+                StandIn.Frame();
+            }
+            return true;
+        }
 
         public static T Find<T>(string name) where T : Component
         {
@@ -55,8 +89,10 @@ namespace Game.Tests
 
         public void Dispose()
         {
+            server?.Stop();
             StandIn.Reset();
             Console.SetOut(console);
+            Environment.SetEnvironmentVariable("GAME_HOST_MAP", null);
             Environment.SetEnvironmentVariable("GAME_DATA_DIR", null);
             Directory.Delete(DataDir, true);
         }

@@ -88,7 +88,6 @@ namespace UnityEngine.Networking
 
     public class UnityWebRequest : IDisposable
     {
-        private static Dictionary<string, string> hostMap;
 
         private readonly string url;
         private readonly string method;
@@ -234,18 +233,14 @@ namespace UnityEngine.Networking
         // GAME_HOST_MAP="host=address:port,...": a request to a mapped host goes to http://address:port, same path and query.
         private static string MapUrl(string url)
         {
-            if (hostMap == null)
+            Dictionary<string, string> hostMap = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+            foreach (string entry in (Environment.GetEnvironmentVariable("GAME_HOST_MAP") ?? "").Split(','))
             {
-                Dictionary<string, string> map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-                foreach (string entry in (Environment.GetEnvironmentVariable("GAME_HOST_MAP") ?? "").Split(','))
+                int eq = entry.IndexOf('=');
+                if (eq > 0)
                 {
-                    int eq = entry.IndexOf('=');
-                    if (eq > 0)
-                    {
-                        map[entry.Substring(0, eq).Trim()] = entry.Substring(eq + 1).Trim();
-                    }
+                    hostMap[entry.Substring(0, eq).Trim()] = entry.Substring(eq + 1).Trim();
                 }
-                hostMap = map;
             }
             Uri uri = new Uri(url);
             string target;

@@ -1,0 +1,107 @@
+using System;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+namespace Game.Tests
+{
+    public class ConnectTests
+    {
+        static GameScene Battle(Action<Server.Settings> configure = null)
+        {
+            var game = new GameScene();
+            game.Serve(configure);
+            game.Start();
+            PlayerPrefs.SetInt("CmpTut", 1);
+            StandIn.Type("UsernameField", "Maverick");
+            StandIn.Click("BattleButton");
+            return game;
+        }
+
+        static bool LoadingLabelShows(string text)
+        {
+            return GameScene.Until(() => GameScene.IsActive("LoadingLabel") && GameScene.TextOf("LoadingLabel").StartsWith(text), 8f);
+        }
+
+        [Fact]
+        public void BattleButtonConnectsRegistersAndShowsTheHud()
+        {
+            using (var game = Battle())
+            {
+                Assert.Equal("Now loading...", GameScene.TextOf("LoadingLabel"));
+                Assert.True(GameScene.Until(() => GameScene.IsActive("BattleHUD") && !GameScene.IsActive("Popup"), 10f));
+                Assert.Equal(1f, GameScene.Find<Image>("HPBar").fillAmount);
+                Assert.True(GameScene.IsActive("EXPBar"));
+                Assert.Contains("client info, player name 'Maverick'", game.Log);
+                Assert.Contains("SERVER_INFO sent", game.Log);
+                Assert.True(GameScene.Until(() => game.Log.Contains("esNData report: {"), 5f));
+                Assert.NotNull(game.Scene.UI.Ship);
+                Assert.True(GameScene.Until(() => GameScene.TextOf("RankNames").Contains("Maverick"), 2f));
+            }
+        }
+
+        [Fact]
+        public void DisconnectAndEscapeLeaveWithTheLogoutMessageAndTheScore()
+        {
+            using (var game = Battle())
+            {
+                Assert.True(GameScene.Until(() => GameScene.IsActive("BattleHUD") && !GameScene.IsActive("Popup"), 10f));
+                StandIn.Click("DisconnectButton");
+                Assert.True(LoadingLabelShows("Back/Quit button pressed."));
+                Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby") && !GameScene.IsActive("Popup"), 5f));
+                Assert.EndsWith(">1</color></b> of 2", GameScene.TextOf("BestRank"));
+                Assert.True(GameScene.Until(() => game.Log.Contains("sent a close frame"), 3f));
+
+                StandIn.Click("BattleButton");
+                Assert.True(GameScene.Until(() => GameScene.IsActive("BattleHUD") && !GameScene.IsActive("Popup"), 10f));
+                StandIn.KeyDown(KeyCode.Escape);
+                Assert.True(LoadingLabelShows("Back/Quit button pressed."));
+                Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby"), 5f));
+            }
+        }
+
+        [Fact]
+        public void LosingTheServerMidBattleReturnsToTheLobby()
+        {
+            var game = new GameScene();
+            Server.StandInServer server = game.Serve();
+            using (game)
+            {
+                game.Start();
+                PlayerPrefs.SetInt("CmpTut", 1);
+                StandIn.Click("BattleButton");
+                Assert.True(GameScene.Until(() => GameScene.IsActive("BattleHUD") && !GameScene.IsActive("Popup"), 10f));
+                server.Stop();
+                Assert.True(GameScene.Until(() => GameScene.IsActive("LoadingLabel"), 6f));
+                Assert.Matches("^(Connection to the game server lost.|Got disconnected.)$", GameScene.TextOf("LoadingLabel"));
+                Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby") && !GameScene.IsActive("Popup"), 5f));
+            }
+        }
+
+        [Fact]
+        public void GatewayFailuresShowTheirMessageAndReturnToTheLobby()
+        {
+            using (var game = new GameScene())
+            {
+                game.Start();
+                PlayerPrefs.SetInt("CmpTut", 1);
+                StandIn.Click("BattleButton");
+                Assert.True(LoadingLabelShows("Could not connect to the internet"));
+                Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby") && !GameScene.IsActive("Popup"), 5f));
+            }
+            using (var game = Battle(s => { s.GwCode = 3; s.GwMessage = "Server full"; }))
+            {
+                Assert.True(LoadingLabelShows("3 : Server full"));
+                Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby") && !GameScene.IsActive("Popup"), 5f));
+            }
+            using (var game = Battle(s => { s.GwCode = -5; s.GwMessage = "Please update"; s.GwPayload = "http://localhost/update"; }))
+            {
+                Assert.True(GameScene.Until(() => GameScene.IsActive("DialogText"), 8f));
+                Assert.Equal("Please update", GameScene.TextOf("DialogText"));
+                StandIn.Click("DialogOkButton");
+                Assert.Contains("OpenURL http://localhost/update", game.Log);
+                Assert.False(GameScene.IsActive("DialogText"));
+            }
+        }
+    }
+}
