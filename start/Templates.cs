@@ -90,7 +90,10 @@ namespace Start
             GameObject farBody = Obj("FarBody", go.transform);
             Add<MeshRenderer>(farBody);
             Set(ship, "lodActive", true);
-            Set(ship, "lodStructs", new[] { new KKLODStruct { gObject = body, distance = 0f }, new KKLODStruct { gObject = farBody, distance = 400f } });
+            // Each level shows up to its distance (nearest first), within the camera's view cone.
+            Set(ship, "lodStructs", new[] { new KKLODStruct { gObject = body, distance = 150f }, new KKLODStruct { gObject = farBody, distance = 900f } });
+            Set(ship, "horCulling", 0.8f);
+            Set(ship, "verCulling", 0.6f);
             Set(ship, "engine", Add<MeshRenderer>(Obj("Engine", go.transform)));
             Set(ship, "propellerRenders", new[] { Add<MeshRenderer>(Obj("Propeller", go.transform)) });
             Set(ship, "engineGlowCurve", Curve(0f, 1f));
@@ -121,7 +124,9 @@ namespace Start
             Set(ship, "lockOnTime", 1f);
             Set(ship, "forwardSpeed", 15f + 5f * level);
             Set(ship, "yawSpeed", 30f);
-            Set(ship, "boostSpeed", 2f);
+            Set(ship, "boostSpeed", 15f);
+            Set(ship, "maxTiltAngle", 30f);
+            Set(ship, "cameraDisplacement", new Vector3(0f, 4f, -16f));
             Set(ship, "boostAccelerationCurve", Curve(0f, 1f));
             Set(ship, "boostDeaccelerationCurve", Curve(0f, 1f));
             Set(ship, "collectorBounds", new Bounds(new Vector3(0f, 0f, 4f), new Vector3(6f, 6f, 6f)));
@@ -199,7 +204,8 @@ namespace Start
         {
             GameObject ground = Obj("Ground", parent);
             ground.layer = (int)LAYER.LAND;
-            // Deep, so a ship that flies into it stays in contact (the stand-in's bodies pass through colliders).
+            // Ground and walls are deep, so a ship that flies into them stays in contact (the stand-in's bodies pass
+            // through colliders).
             ground.transform.localPosition = new Vector3(0f, -100f, 0f);
             Add<BoxCollider>(ground).size = new Vector3(4000f, 200f, 4000f);
             for (int side = 0; side < 4; side++)
@@ -207,8 +213,8 @@ namespace Start
                 GameObject wall = Obj("Border" + side, parent);
                 wall.layer = (int)LAYER.LAND_BORDER;
                 Vector3 dir = Quaternion.Euler(0f, 90f * side, 0f) * Vector3.forward;
-                wall.transform.localPosition = dir * 2000f + Vector3.up * 500f;
-                Add<BoxCollider>(wall).size = new Vector3(side % 2 == 0 ? 4000f : 20f, 1000f, side % 2 == 0 ? 20f : 4000f);
+                wall.transform.localPosition = dir * 2100f + Vector3.up * 500f;
+                Add<BoxCollider>(wall).size = new Vector3(side % 2 == 0 ? 4000f : 200f, 1000f, side % 2 == 0 ? 200f : 4000f);
             }
         }
 
@@ -220,7 +226,7 @@ namespace Start
             GameObject land = Obj("Land", root);
             Ground(land.transform);
             KKLODObjectsGroup group = Add<KKLODObjectsGroup>(land);
-            Set(group, "lodRanges", new[] { 0f, 300f, 800f });
+            Set(group, "lodRanges", new[] { 150f, 400f, 900f });
             Set(group, "checkInterval", 0.5f);
             for (int i = 0; i < 4; i++)
             {

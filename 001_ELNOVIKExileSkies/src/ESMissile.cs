@@ -103,7 +103,9 @@ namespace ELNOVIK.ExileSkies
 		//----------------------------------------------------------------------------
 		public override void OnReserve(Transform parent, Vector3 position, Quaternion rotation)
 		{
-			// Pooled reuse; ownership is reset each time the missile is taken from the pool.
+			// Pooled reuse; ownership is reset each time the missile is taken from the pool. The base takes it out of
+			// the inactive pool root (under parent) and activates it; without it Launch could not start the flight.
+			base.OnReserve(parent, position, rotation);
 			this.isPlayerOwned = false;
 			this.transform.position = position;
 			this.transform.rotation = rotation;

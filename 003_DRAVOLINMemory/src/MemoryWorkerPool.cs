@@ -74,6 +74,7 @@ namespace DRAVOLIN.Memory {
 			// Growth is by one worker per call that finds none vacant. The worker is added before
 			// poolSize is incremented, so poolSize is never an index past the end of the list.
 			worker = new MemoryWorker (workerBufferSize);
+			worker.TryToReserve (ref worker);
 			pool.Add (worker);
 			++poolSize;
 			return worker;

@@ -191,13 +191,13 @@ namespace DRAVOLIN.Networking
             while (true)
             {
                 assignableObjectId++;
-                if (objects.ContainsKey(objectId) == false)
-                {
-                    break;
-                }
                 if (assignableObjectId == ushort.MaxValue)
                 {
                     assignableObjectId		= 5000;
+                }
+                if (objects.ContainsKey(objectId) == false)
+                {
+                    break;
                 }
                 objectId						= assignableObjectId;
             }
@@ -220,13 +220,13 @@ namespace DRAVOLIN.Networking
             while (true)
             {
                 assignableObjectId++;
-                if (objects.ContainsKey(objectId) == false)
-                {
-                    break;
-                }
                 if (assignableObjectId == ushort.MaxValue)
                 {
                     assignableObjectId		= 5000;
+                }
+                if (objects.ContainsKey(objectId) == false)
+                {
+                    break;
                 }
                 objectId						= assignableObjectId;
             }

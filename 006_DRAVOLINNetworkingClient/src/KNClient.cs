@@ -239,17 +239,27 @@ namespace DRAVOLIN.Networking.Client
             }
             // If isConnected is still true, the loop ended because the socket dropped. Disconnect
             // clears the flag first, so a user disconnect never raises onConnectionLost.
+            bool lost = isConnected;
             if (isConnected)
             {
                 Verbose.ULog("I lost connection...");
                 libraryEvents.Enqueue(new KNPendingAction(onConnectionLost));
             }
             isConnected = false;
-            if (socket != null && socket.Connected)
+            // After a user Disconnect the socket is Disconnect's to close: closing it here too raced its close frame.
+            if (lost && socket != null && socket.Connected)
             {
-                socket.Shutdown(SocketShutdown.Both);
-                socket.Disconnect(false);
-                socket.Close();
+                // A HardDisconnect on the main thread may close the socket at the same time.
+                try
+                {
+                    socket.Shutdown(SocketShutdown.Both);
+                    socket.Disconnect(false);
+                    socket.Close();
+                }
+                catch (Exception e)
+                {
+                    Verbose.UWarning("Listen loop close - " + e.Message);
+                }
             }
         }
         #endregion

@@ -94,6 +94,8 @@ namespace Server
             {
                 if (!Closed) server.Say("session " + SessionId + " connection lost: " + e.Message);
             }
+            // Before the session is up no write loop runs to shut the socket (a greeting that fails to decrypt).
+            if (txKey == null) Shut();
             Closed = true;
             Post(null);
         }

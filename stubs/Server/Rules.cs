@@ -34,6 +34,7 @@ namespace Server
                 pl.NextSample = now + SampleInterval;
                 pl.Owner.AddPosition(pos);
                 pl.Owner.AddGyroData(x, y);
+                Say("<- position " + pos + " rotation " + ship.transform.rotation.eulerAngles + " gyro (" + x.ToString("0.00") + ", " + y.ToString("0.00") + ") from " + pl.Owner.Name);
                 return;
             }
             Say("<- " + tag + " (" + length + " bytes) from " + pl.Owner.Name);
@@ -93,7 +94,6 @@ namespace Server
                     break;
                 case Ev.TARGET_TAG:
                     pl.Target = rd.ReadUInt16();
-                    Emit(bc, Ev.TARGET_TAG, ship.ObjectId, pl.Target);
                     break;
             }
         }
@@ -108,6 +108,7 @@ namespace Server
                 if (!pl.Dead && pl.HasPos) Collect(pl);
             }
             MoveMissiles(dt);
+            SyncTargets();
             foreach (Sphere s in spheres.ToArray())
             {
                 if (!s.Dropped || s.Until > now) continue;
@@ -231,11 +232,7 @@ namespace Server
             Transform t = pl.Ship.transform;
             Vector3 pos = t.localPosition + t.rotation * new Vector3(0f, 0f, MissileOffset);
             var m = (ESMissile)objects.AllocateObject(dynRoot, S.MissileAsset, pos, t.rotation, null);
-            // ESMissile.OnReserve does not call the base one and leaves the missile under the pool
-            // holder; Pack sends localPosition, so the missile is put under the world root here.
-            m.transform.SetParent(dynRoot);
-            m.transform.localPosition = pos;
-            missiles.Add(new Missile { Obj = m, Shooter = pl, Target = target, TargetShip = target.Ship, Until = now + MissileLifetime });
+            missiles.Add(new Missile { Obj = m, Shooter = pl, Target = target, TargetShip = target.Ship, Until = now + S.MissileLifetime });
             Emit(bc, Ev.MISSILE_LAUNCH, pl.Ship.ObjectId, target.Ship.ObjectId, m.ObjectId, m.AssetId, hitzone, pos, t.rotation.eulerAngles);
             Reload(pl, true);
         }
@@ -298,7 +295,7 @@ namespace Server
                 bot = null;
                 Sphere drop = NewSphere(0, pos, true, true);
                 Emit(bc, Ev.ENERGY_SPHERE_DROP, drop.Obj.ObjectId, drop.Obj.AssetId, pos);
-                After(BotRespawn, SpawnBot);
+                After(BotRespawn, () => SpawnBot(botStart));
             }
             else
             {
@@ -411,19 +408,36 @@ namespace Server
             }
         }
 
-        void SpawnBot()
+        // The bot starts at start flying forward (+z) and circles to the left from there.
+        void SpawnBot(Vector3 start)
         {
+            if (bot != null || !pilots.Exists(x => !x.IsBot)) return;
             int id = server.NewSessionId();
             var owner = new KKOwner(owners, id, "Bot_" + (++bots));
             owner.SetAsAiOwner();
             owners.AddOwnerToList(owner);
             botAngle = 0f;
-            Vector3 pos = BotCenter + new Vector3(BotRadius, 0f, 0f);
+            botStart = start;
+            botCenter = start - new Vector3(BotRadius, 0f, 0f);
+            Vector3 pos = start;
             Quaternion rot = Quaternion.LookRotation(Vector3.forward);
             ESShip ship = NewShip(S.ShipAssets[0], pos, rot, owner);
-            bot = new Pilot { Owner = owner, Ship = ship, Hp = ship.MaxHP, NextShot = now + BotFireInterval };
+            bot = new Pilot { Owner = owner, Ship = ship, Hp = S.BotHp > 0 ? S.BotHp : ship.MaxHP, NextShot = now + BotFireInterval };
             pilots.Add(bot);
             Emit(bc, Ev.BOT_JOIN, id, owner.Name, ship.AssetId, ship.ObjectId, pos, rot.eulerAngles);
+        }
+
+        // Every step, who targets whom (the aggressor sync): each live ship with its live target, or 0.
+        void SyncTargets()
+        {
+            var pairs = new List<object>();
+            foreach (Pilot pl in pilots)
+            {
+                if (pl.Dead) continue;
+                pairs.Add(pl.Ship.ObjectId);
+                pairs.Add(PilotByShip(pl.Target) == null ? (ushort)0 : pl.Target);
+            }
+            if (pairs.Count > 0) Emit(bc, Ev.TARGET_TAG, pairs.ToArray());
         }
 
         // The bot flies a circle, targets the nearest live player ship and fires when in range.
@@ -431,7 +445,7 @@ namespace Server
         {
             botAngle += BotTurnRate * dt;
             Transform t = bot.Ship.transform;
-            t.localPosition = BotCenter + new Vector3(Mathf.Cos(botAngle), 0f, Mathf.Sin(botAngle)) * BotRadius;
+            t.localPosition = botCenter + new Vector3(Mathf.Cos(botAngle), 0f, Mathf.Sin(botAngle)) * BotRadius;
             t.rotation = Quaternion.LookRotation(new Vector3(-Mathf.Sin(botAngle), 0f, Mathf.Cos(botAngle)));
             Pilot target = null;
             float best = float.MaxValue;
@@ -449,7 +463,7 @@ namespace Server
             if (targetId != bot.Target)
             {
                 bot.Target = targetId;
-                Emit(bc, Ev.TARGET_TAG, bot.Ship.ObjectId, targetId);
+                Say("   " + bot.Owner.Name + " (" + bot.Ship.ObjectId + ") targets " + targetId);
             }
             if (!S.BotFires || target == null || best > BotRange || now < bot.NextShot) return;
             bot.NextShot = now + BotFireInterval;

@@ -30,6 +30,8 @@ namespace Server
         public ushort MissileAsset = 300;
         public bool Bot = true;
         public bool BotFires = true;
+        public int BotHp = 0;                   // the bot's HP at its spawn; 0: its ship's max HP
+        public float MissileLifetime = 6f;      // seconds until a missile that has not hit times out
         public ushort[] ExpTable = { 0, 30, 80 };
 
         // The ship numbers the client's templates share (level is 1..6): max HP, thermal mass, cannon range.

@@ -114,7 +114,7 @@ namespace UnityEngine
             }
             double ahead = s_Time - s_PaceBase - s_Clock.Elapsed.TotalSeconds;
             if (ahead > 0) Thread.Sleep((int)(ahead * 1000));
-            else if (ahead < -0.25) s_PaceBase -= ahead;
+            else if (ahead < -0.25) s_PaceBase += ahead;  // fallen behind: the lag is dropped, pacing goes on from now
         }
 
         public static void Pause()

@@ -154,7 +154,8 @@ namespace UnityEngine.Networking
                 http.Method = method;
                 http.Proxy = null;
                 http.KeepAlive = false;
-                ThreadPool.QueueUserWorkItem(_ => Run());
+                http.ServicePoint.Expect100Continue = false;
+                new Thread(Run) { IsBackground = true }.Start();
             }
             catch (Exception e)
             {

@@ -21,12 +21,11 @@ namespace ELNOVIK.ExileSkies {
 			Controller<EffectsController>.Instance.ShowEffect(onExplosion, position, rotation);
 			Controller<EffectsController>.Instance.ShowEffect(rider, position, Quaternion.identity);
 
-			// The hit sound reads transform.position after OnRelease, so it depends on OnRelease
-			// leaving the transform in place.
+			// The hit sound plays at the impact: OnRelease has already moved the missile into the pool.
 			OnRelease();
 
 			if (isPlayerOwned) {
-				Controller<SoundController>.Instance.PlayHitEnemyTarget(transform.position);
+				Controller<SoundController>.Instance.PlayHitEnemyTarget(position);
 			}
 		}
 
