@@ -18,24 +18,12 @@ namespace Game.Tests
         // Into battle with the bot ahead; no level-up (its ship swap would reset the targeting) unless a test asks.
         static GameScene Battle(Action<Server.Settings> configure = null)
         {
-            return Battle(out Server.StandInServer server, configure);
-        }
-
-        static GameScene Battle(out Server.StandInServer server, Action<Server.Settings> configure = null)
-        {
-            var game = new GameScene();
-            server = game.Serve(s =>
+            return GameScene.Battle(s =>
             {
                 s.ExpTable = new ushort[] { 0, 1000, 2000 };
                 s.BotFires = false;
                 configure?.Invoke(s);
             });
-            game.Start();
-            PlayerPrefs.SetInt("CmpTut", 1);
-            StandIn.Type("UsernameField", "Maverick");
-            StandIn.Click("BattleButton");
-            Assert.True(GameScene.Until(() => GameScene.IsActive("BattleHUD") && !GameScene.IsActive("Popup"), 15f));
-            return game;
         }
 
         // A label's text without its rich-text tags.
@@ -242,11 +230,11 @@ namespace Game.Tests
         [Fact]
         public void AnotherPlayerJoinsFliesRanksAndLeavesAndAPauseEndsTheBattle()
         {
-            using (var game = Battle(out Server.StandInServer server))
+            using (var game = Battle())
             {
                 Assert.True(GameScene.Until(() => GameScene.TextOf("Message") == "Welcome, Maverick!", 2f));
                 ushort mine = game.Scene.UI.Ship.ObjectId;
-                using (var other = new OtherPlayer(server.GamePort, "Iceman"))
+                using (var other = new OtherPlayer(game.GameServer.GamePort, "Iceman"))
                 {
                     Assert.True(GameScene.Until(() => { other.Pump(); return GameScene.TextOf("Message") == "Iceman joined the battle"; }, 2f), "join message " + GameScene.TextOf("Message"));
                     Assert.Contains("-> PLAYER_JOIN Iceman", game.Log);

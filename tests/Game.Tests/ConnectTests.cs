@@ -7,17 +7,6 @@ namespace Game.Tests
 {
     public class ConnectTests
     {
-        static GameScene Battle(Action<Server.Settings> configure = null)
-        {
-            var game = new GameScene();
-            game.Serve(configure);
-            game.Start();
-            PlayerPrefs.SetInt("CmpTut", 1);
-            StandIn.Type("UsernameField", "Maverick");
-            StandIn.Click("BattleButton");
-            return game;
-        }
-
         static bool LoadingLabelShows(string text)
         {
             return GameScene.Until(() => GameScene.IsActive("LoadingLabel") && GameScene.TextOf("LoadingLabel").StartsWith(text), 8f);
@@ -26,10 +15,10 @@ namespace Game.Tests
         [Fact]
         public void BattleButtonConnectsRegistersAndShowsTheHud()
         {
-            using (var game = Battle())
+            using (var game = GameScene.Battle(awaitHud: false))
             {
                 Assert.Equal("Now loading...", GameScene.TextOf("LoadingLabel"));
-                Assert.True(GameScene.Until(() => GameScene.IsActive("BattleHUD") && !GameScene.IsActive("Popup"), 10f));
+                Assert.True(GameScene.InBattle());
                 Assert.Equal(1f, GameScene.Find<Image>("HPBar").fillAmount);
                 Assert.True(GameScene.IsActive("EXPBar"));
                 Assert.Contains("client info, player name 'Maverick'", game.Log);
@@ -43,9 +32,8 @@ namespace Game.Tests
         [Fact]
         public void DisconnectAndEscapeLeaveWithTheLogoutMessageAndTheScore()
         {
-            using (var game = Battle())
+            using (var game = GameScene.Battle())
             {
-                Assert.True(GameScene.Until(() => GameScene.IsActive("BattleHUD") && !GameScene.IsActive("Popup"), 10f));
                 StandIn.Click("DisconnectButton");
                 Assert.True(LoadingLabelShows("Back/Quit button pressed."));
                 Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby") && !GameScene.IsActive("Popup"), 5f));
@@ -53,7 +41,7 @@ namespace Game.Tests
                 Assert.True(GameScene.Until(() => game.Log.Contains("sent a close frame"), 3f));
 
                 StandIn.Click("BattleButton");
-                Assert.True(GameScene.Until(() => GameScene.IsActive("BattleHUD") && !GameScene.IsActive("Popup"), 10f));
+                Assert.True(GameScene.InBattle());
                 StandIn.KeyDown(KeyCode.Escape);
                 Assert.True(LoadingLabelShows("Back/Quit button pressed."));
                 Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby"), 5f));
@@ -70,7 +58,7 @@ namespace Game.Tests
                 game.Start();
                 PlayerPrefs.SetInt("CmpTut", 1);
                 StandIn.Click("BattleButton");
-                Assert.True(GameScene.Until(() => GameScene.IsActive("BattleHUD") && !GameScene.IsActive("Popup"), 10f));
+                Assert.True(GameScene.InBattle());
                 server.Stop();
                 Assert.True(GameScene.Until(() => GameScene.IsActive("LoadingLabel"), 6f));
                 Assert.Matches("^(Connection to the game server lost.|Got disconnected.)$", GameScene.TextOf("LoadingLabel"));
@@ -89,12 +77,12 @@ namespace Game.Tests
                 Assert.True(LoadingLabelShows("Could not connect to the internet"));
                 Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby") && !GameScene.IsActive("Popup"), 5f));
             }
-            using (var game = Battle(s => { s.GwCode = 3; s.GwMessage = "Server full"; }))
+            using (var game = GameScene.Battle(awaitHud: false, configure: s => { s.GwCode = 3; s.GwMessage = "Server full"; }))
             {
                 Assert.True(LoadingLabelShows("3 : Server full"));
                 Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby") && !GameScene.IsActive("Popup"), 5f));
             }
-            using (var game = Battle(s => { s.GwCode = -5; s.GwMessage = "Please update"; s.GwPayload = "http://localhost/update"; }))
+            using (var game = GameScene.Battle(awaitHud: false, configure: s => { s.GwCode = -5; s.GwMessage = "Please update"; s.GwPayload = "http://localhost/update"; }))
             {
                 Assert.True(GameScene.Until(() => GameScene.IsActive("DialogText"), 8f));
                 Assert.Equal("Please update", GameScene.TextOf("DialogText"));

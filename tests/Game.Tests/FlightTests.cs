@@ -14,23 +14,6 @@ namespace Game.Tests
     /// </summary>
     public class FlightTests
     {
-        static GameScene Battle(Action<Server.Settings> configure = null)
-        {
-            var game = new GameScene();
-            game.Serve(configure);
-            game.Start();
-            PlayerPrefs.SetInt("CmpTut", 1);
-            StandIn.Type("UsernameField", "Maverick");
-            StandIn.Click("BattleButton");
-            if (!GameScene.Until(() => GameScene.IsActive("BattleHUD") && !GameScene.IsActive("Popup"), 10f))
-            {
-                string log = game.Log;
-                game.Dispose();
-                Assert.True(false, "not in battle:\n" + log);
-            }
-            return game;
-        }
-
         static ESShipClient Bot(GameScene game)
         {
             Func<ESShipClient[]> others = () => UnityEngine.Object.FindObjectsOfType<ESShipClient>().Where(s => s != game.Scene.UI.Ship).ToArray();
@@ -60,7 +43,7 @@ namespace Game.Tests
         [Fact]
         public void TiltSteersTheShipTheCameraFollowsAndTheServerGetsThePose()
         {
-            using (var game = Battle(s => s.BotFires = false))
+            using (var game = GameScene.Battle(s => s.BotFires = false))
             {
                 ESShipClient ship = game.Scene.UI.Ship;
                 float yaw = ship.transform.eulerAngles.y;
@@ -116,7 +99,7 @@ namespace Game.Tests
         [Fact]
         public void LevelOfDetailFollowsTheCameraForLandAndRemoteShips()
         {
-            using (var game = Battle(s => s.BotFires = false))
+            using (var game = GameScene.Battle(s => s.BotFires = false))
             {
                 ESShipClient ship = game.Scene.UI.Ship;
                 GameObject rock = GameScene.Find<Transform>("Rock1").gameObject;
@@ -151,7 +134,7 @@ namespace Game.Tests
         [Fact]
         public void BoostHeatsTheEngineUntilOverheatAndRecoveryClicksRepairIt()
         {
-            using (var game = Battle(s => s.BotFires = false))
+            using (var game = GameScene.Battle(s => s.BotFires = false))
             {
                 ESShipClient ship = game.Scene.UI.Ship;
                 // Aside from the spheres on the spawn's line, so that no level-up replaces the ship meanwhile.
@@ -186,7 +169,7 @@ namespace Game.Tests
         [Fact]
         public void SpheresGiveExperienceAndTheNextLevelSwapsTheShip()
         {
-            using (var game = Battle(s => s.BotFires = false))
+            using (var game = GameScene.Battle(s => s.BotFires = false))
             {
                 ESShipClient first = game.Scene.UI.Ship;
                 Image exp = GameScene.Find<Image>("EXPBar");
@@ -211,7 +194,7 @@ namespace Game.Tests
         [Fact]
         public void CollisionsWithTheBotAndTheLandHurtUntilTheShipExplodes()
         {
-            using (var game = Battle(s => s.BotFires = false))
+            using (var game = GameScene.Battle(s => s.BotFires = false))
             {
                 ESShipClient ship = game.Scene.UI.Ship;
                 Transform bot = Bot(game).transform;

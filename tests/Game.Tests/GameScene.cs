@@ -17,7 +17,7 @@ namespace Game.Tests
         public readonly string DataDir = Path.Combine(Path.GetTempPath(), "game-tests-" + Guid.NewGuid().ToString("N"));
         public readonly StartSettings Settings = new StartSettings();
         public Scene Scene;
-        Server.StandInServer server;
+        public Server.StandInServer GameServer;
         readonly StringWriter log = new StringWriter();
         readonly TextWriter console = Console.Out;
 
@@ -32,7 +32,7 @@ namespace Game.Tests
             StandIn.Reset();
             Scene = SceneBuilder.Build(Settings);
             StandIn.RunSeconds(1f);
-            server?.Start();
+            GameServer?.Start();
             return this;
         }
 
@@ -48,8 +48,34 @@ namespace Game.Tests
             configure?.Invoke(settings);
             Settings.Node = "127.0.0.1:" + settings.HttpPort;
             Environment.SetEnvironmentVariable("GAME_HOST_MAP", "www.google.com=" + Settings.Node);
-            server = new Server.StandInServer(settings);
-            return server;
+            GameServer = new Server.StandInServer(settings);
+            return GameServer;
+        }
+
+        /// <summary>
+        /// With the tutorial done, the player "Maverick" clicks the battle button against the server stand-in;
+        /// unless told otherwise, the battle HUD is awaited.
+        /// </summary>
+        public static GameScene Battle(Action<Server.Settings> configure = null, bool awaitHud = true)
+        {
+            var game = new GameScene();
+            game.Serve(configure);
+            game.Start();
+            PlayerPrefs.SetInt("CmpTut", 1);
+            StandIn.Type("UsernameField", "Maverick");
+            StandIn.Click("BattleButton");
+            if (awaitHud && !InBattle())
+            {
+                string log = game.Log;
+                game.Dispose();
+                Assert.Fail("not in battle:\n" + log);
+            }
+            return game;
+        }
+
+        public static bool InBattle()
+        {
+            return Until(() => IsActive("BattleHUD") && !IsActive("Popup"), 15f);
         }
 
         /// <summary>
@@ -89,7 +115,7 @@ namespace Game.Tests
 
         public void Dispose()
         {
-            server?.Stop();
+            GameServer?.Stop();
             StandIn.Reset();
             Console.SetOut(console);
             Environment.SetEnvironmentVariable("GAME_HOST_MAP", null);

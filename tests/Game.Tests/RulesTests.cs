@@ -121,14 +121,8 @@ namespace Game.Tests
         [Fact]
         public void RankingListsTopScoresWithTintsAndLevelProgressFollowsTheTable()
         {
-            using (var game = new GameScene())
+            using (var game = GameScene.Battle(s => { s.Bot = false; s.ExpTable = new ushort[] { 0, 100, 300 }; }))
             {
-                game.Serve(s => { s.Bot = false; s.ExpTable = new ushort[] { 0, 100, 300 }; });
-                game.Start();
-                PlayerPrefs.SetInt("CmpTut", 1);
-                StandIn.Type("UsernameField", "Maverick");
-                StandIn.Click("BattleButton");
-                Assert.True(GameScene.Until(() => GameScene.IsActive("BattleHUD") && !GameScene.IsActive("Popup"), 10f), game.Log);
                 ESClientWorld world = Controller<UIController>.Instance.World;
                 KKOwner player = world.Player;
 
