@@ -55,6 +55,7 @@ namespace ELNOVIK.ExileSkies
 			this.collider.radius = this.radius;
 
 			this.index = index;
+			this.hp = this.maxHP;
 		}
 		//-------------------------------------------------------------------------
 		public bool isHitzonesCollider(CapsuleCollider col)

@@ -106,7 +106,7 @@ namespace ELNOVIK.ExileSkies
         {
             ESWeapon     weapon  = weapons[weaponIndex];
             int     count   = weapon.WeaponRenderers.Length;
-            Vector3 v       = weapon.Position - targetPosition;
+            Vector3 v       = transform.InverseTransformPoint(targetPosition) - weapon.Position;
             v.y             = 0.0f;
 
             for(int i1=0; i1<count; ++i1)

@@ -103,8 +103,9 @@ namespace Game.Tests
             using (var game = Battle(s => s.BotHp = 25))
             {
                 LockOnTheBot(game);
-                ushort me = game.Scene.UI.Ship.ObjectId, bot = Bot().ObjectId;
-                int botOwner = Bot().Owner.Id;
+                ESShipClient botShip = Bot();
+                ushort me = game.Scene.UI.Ship.ObjectId, bot = botShip.ObjectId;
+                int botOwner = botShip.Owner.Id;
                 StandIn.Click("MissileButton");
                 Assert.True(GameScene.Until(() => UnityEngine.Object.FindObjectsOfType<ESClientMissile>().Length == 1, 1f));
                 Assert.Contains("-> MISSILE_LAUNCH " + me + " " + bot + " ", game.Log);
@@ -117,6 +118,9 @@ namespace Game.Tests
                 Assert.Contains("-> MISSILE_HIT ", game.Log);
                 Assert.Contains("-> BOT_LEAVE " + botOwner + " 21", game.Log);
                 Assert.True(GameScene.Until(() => Shows("ShipExplosion") && game.Log.Contains("CRI Play ShipEliminated_Enemy"), 1f));
+                // A further hit on the exploding ship shows no second explosion.
+                botShip.GotHit();
+                Assert.Single(UnityEngine.Object.FindObjectsOfType<ESEffect>(), e => e.name.StartsWith("ShipExplosion"));
                 Assert.True(GameScene.Until(() => Bot() == null && !Plain("RankNames").Contains("Bot_1"), 3f));
                 Assert.Equal("1\tMaverick\n", Plain("RankNames"));
                 Assert.True(int.Parse(Plain("RankScores").Split('\n')[0]) >= 100);

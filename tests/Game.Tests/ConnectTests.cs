@@ -90,6 +90,36 @@ namespace Game.Tests
                 Assert.Contains("OpenURL http://localhost/update", game.Log);
                 Assert.False(GameScene.IsActive("DialogText"));
             }
+            // A node that answers every request with a web page instead of the gateway's JSON.
+            using (var page = new System.Net.HttpListener())
+            using (var game = new GameScene())
+            {
+                game.Settings.Node = "127.0.0.1:" + Server.StandInServer.FreePort();
+                page.Prefixes.Add("http://" + game.Settings.Node + "/");
+                page.Start();
+                new System.Threading.Thread(() =>
+                {
+                    try
+                    {
+                        while (true)
+                        {
+                            System.Net.HttpListenerContext c = page.GetContext();
+                            byte[] body = System.Text.Encoding.UTF8.GetBytes("<html><body>Bad gateway</body></html>");
+                            c.Response.OutputStream.Write(body, 0, body.Length);
+                            c.Response.Close();
+                        }
+                    }
+                    catch (Exception)
+                    {
+                    }
+                }) { IsBackground = true }.Start();
+                Environment.SetEnvironmentVariable("GAME_HOST_MAP", "www.google.com=" + game.Settings.Node);
+                game.Start();
+                PlayerPrefs.SetInt("CmpTut", 1);
+                StandIn.Click("BattleButton");
+                Assert.True(LoadingLabelShows("Unknown error occured while connecting to game server."));
+                Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby") && !GameScene.IsActive("Popup"), 5f));
+            }
         }
     }
 }

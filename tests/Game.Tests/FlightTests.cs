@@ -125,6 +125,9 @@ namespace Game.Tests
 
                 flyAt(bot, 500f);
                 Assert.Equal("far", shown());
+                // Back within the scan but beyond the sound range, its engine loop starts at the far end.
+                flyAt(bot, 250f);
+                Assert.Matches(" Distance=1[ \\]]", game.Log.Split('\n').Last(l => l.Contains("CRI Play FlyLoopStart_Enemy")));
                 flyAt(bot, 60f);
                 Assert.Equal("near", shown());
                 Assert.True(ship.transform.Find("Body").gameObject.activeSelf);
@@ -163,6 +166,13 @@ namespace Game.Tests
                 Assert.Contains("<- MANUAL_OVERHEAT_FIX", game.Log);
                 Assert.Contains("-> OVERHEAT_UPDATE " + ship.ObjectId + " 0", game.Log);
                 Assert.False(ship.IsBoostOverheated);
+
+                // The boost effect stops when the ship explodes.
+                StandIn.Press("BoostButton");
+                ESEffect boosting = null;
+                Assert.True(GameScene.Until(() => (boosting = UnityEngine.Object.FindObjectsOfType<ESEffect>().FirstOrDefault(e => e.name.StartsWith("Boosting_"))) != null, 2f));
+                ship.MarkForExplosionOnNextHit(EXILE_SKIES_DEATH_REASON.LAND_COLLISION);
+                Assert.True(boosting.IsStopping);
             }
         }
 
@@ -184,6 +194,15 @@ namespace Game.Tests
                 Assert.False(first.gameObject.activeInHierarchy && first.ObjectId != 0 && first.Owner != null);
                 Assert.True(Vector3.Distance(Camera.position, second.transform.position) < 30f);
                 Assert.Equal(1f, GameScene.Find<Image>("HPBar").fillAmount);
+
+                // Damage shown while a reset (as at this level-up) cuts the damage bar's fade short shows again after it.
+                UIBattleController hud = game.Scene.UI.BattleUI;
+                hud.ClientShipHPGotUpdated((ushort)(second.CurrentHPValue - 10));
+                Assert.True(GameScene.IsActive("HPDamage"));
+                hud.Reset();
+                Assert.False(GameScene.IsActive("HPDamage"));
+                hud.ClientShipHPGotUpdated((ushort)(second.CurrentHPValue - 10));
+                Assert.True(GameScene.IsActive("HPDamage"));
 
                 // Taken spheres grow again at their place.
                 Assert.True(GameScene.Until(() => game.Log.Contains("-> ENERGY_SPHERE_GROW_COMPLETE"), 6f));

@@ -151,7 +151,7 @@ namespace Game.Tests
                 player.SetShortData(0, 75, 0);
                 ranking.MakeRank();
                 names = GameScene.TextOf("RankNames").Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
-                Assert.Equal(9, names.Length);
+                Assert.Equal(10, names.Length);
                 Assert.Equal("<size=26><color=#00FFFFFF>5\tMaverick</color></size>", names[4]);
                 Assert.Equal("<color=#76F000FF>6\tP7</color>", names[5]);
                 Assert.StartsWith("<size=26><color=#00FFFFFF>75<", GameScene.TextOf("RankScores").Split('\n')[4]);
@@ -208,10 +208,11 @@ namespace Game.Tests
         }
 
         [Theory]
-        [InlineData(true, 1f, 2f, new[] { 4, 4, 4, 4 }, new[] { 4, 4, 8, 8 })]
-        [InlineData(true, 0.5f, 3f, new[] { 3, 7, 1 }, new[] { 1, 21, 3 })]
-        [InlineData(false, 1.5f, 0f, new[] { 10, 10, 10 }, new[] { 15, 15, 15 })]
-        public void HitzonesForwardDamageAtTheActiveMultiplierUntilDestroyedThenTheDisabledOne(bool destructible, float active, float disabled, int[] hits, int[] forwarded)
+        [InlineData(true, 1f, 2f, 10, new[] { 4, 4, 4, 4 }, new[] { 4, 4, 8, 8 })]
+        [InlineData(true, 0.5f, 3f, 10, new[] { 3, 7, 1 }, new[] { 1, 21, 3 })]
+        [InlineData(true, 1f, 2f, 20, new[] { 10, 10, 10 }, new[] { 10, 20, 20 })]
+        [InlineData(false, 1.5f, 0f, 10, new[] { 10, 10, 10 }, new[] { 15, 15, 15 })]
+        public void HitzonesForwardDamageAtTheActiveMultiplierUntilDestroyedThenTheDisabledOne(bool destructible, float active, float disabled, int maxHP, int[] hits, int[] forwarded)
         {
             StandIn.Reset();
             var go = new GameObject("ship");
@@ -221,10 +222,28 @@ namespace Game.Tests
             Set(zone, "isDestructible", destructible);
             Set(zone, "activeDamageMultiplier", active);
             Set(zone, "disabledDamageMultiplier", disabled);
+            Set(zone, "maxHP", (ushort)maxHP);
             zone.Init(ship, 3);
             foreach (int hit in hits) zone.ApplyDamage((ushort)hit, null);
             Assert.Equal(forwarded, ship.Got);
             Assert.Equal(3, zone.GetIndex());
+            StandIn.Reset();
+        }
+
+        [Fact]
+        public void EffectsFollowTheirObjectUntilItIsGoneAndThenStop()
+        {
+            StandIn.Reset();
+            ESEffect effect = new GameObject("effect").AddComponent<ESEffect>();
+            Transform followed = new GameObject("followed").transform;
+            effect.AddFollowTransform(followed);
+            followed.position = new Vector3(1f, 2f, 3f);
+            StandIn.Frame();
+            Assert.Equal(followed.position, effect.transform.position);
+            UnityEngine.Object.Destroy(followed.gameObject);
+            StandIn.Frame();
+            StandIn.Frame();
+            Assert.False(effect.gameObject.activeSelf);
             StandIn.Reset();
         }
 
@@ -253,11 +272,21 @@ namespace Game.Tests
             Set(weapon, "verticalDownArcLimit", 0.3f);
             Set(weapon, "horizontalLeftArcLimit", 0.4f);
             Set(weapon, "horizontalRightArcLimit", 0.6f);
-            weapon.Init(go.AddComponent<ESWeaponsController>());
+            var controller = go.AddComponent<ESWeaponsController>();
+            var mount = new GameObject("mount").AddComponent<MeshRenderer>();
+            mount.transform.SetParent(go.transform);
+            Set(weapon, "weaponRenderers", new[] { mount });
+            Set(controller, "weapons", new List<ESWeapon> { weapon });
+            weapon.Init(controller);
             var direction = new Vector3((float)Math.Tan(horizontal), (float)Math.Tan(vertical), horizontal > 1.6f ? -1f : 1f).normalized;
             Vector3 target = go.transform.localPosition + go.transform.rotation * direction * distance;
             Assert.Equal(inRange, weapon.isTargetInRange(target, out float dist));
             if (inRange) Assert.Equal(0.5f, dist, 4);
+
+            // The mount turns about the ship's up axis to face the target.
+            controller.RotateWeaponTowardsTarget(target, 0);
+            Vector3 flat = new Vector3(target.x - 10f, 0f, target.z).normalized;
+            Assert.True(Vector3.Distance(flat, mount.transform.forward) < 0.001f, mount.transform.forward + " does not face " + flat);
             StandIn.Reset();
         }
     }

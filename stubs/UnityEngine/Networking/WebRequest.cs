@@ -52,9 +52,21 @@ namespace UnityEngine
 
     public static class JsonUtility
     {
+        // As in Unity: empty input gives the default, text that is not JSON throws ArgumentException.
         public static T FromJson<T>(string json)
         {
-            return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(json);
+            if (string.IsNullOrEmpty(json))
+            {
+                return default(T);
+            }
+            try
+            {
+                return Newtonsoft.Json.JsonConvert.DeserializeObject<T>(json);
+            }
+            catch (Newtonsoft.Json.JsonException e)
+            {
+                throw new ArgumentException("JSON parse error: " + e.Message, e);
+            }
         }
     }
 }

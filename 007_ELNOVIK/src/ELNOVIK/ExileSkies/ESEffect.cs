@@ -94,7 +94,7 @@ namespace ELNOVIK.ExileSkies {
 			while(true) {
 				yield return null;
 				
-				if(this.transform != null || !this.transform.gameObject.activeSelf) {
+				if(followObj != null && followObj.gameObject.activeSelf) {
 					this.transform.position = followObj.position;
 					this.transform.rotation = followObj.rotation;
 				}

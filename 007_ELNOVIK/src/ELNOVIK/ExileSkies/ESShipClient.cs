@@ -325,7 +325,7 @@ namespace ELNOVIK.ExileSkies
 			// and a server update must not override it.
 			if(!isClientShip)
 			{
-				glPos = this.transform.parent.position + newPosition;
+				glPos = newPosition;
 				glRot = newRotation;
 			}
 		}
@@ -477,7 +477,7 @@ namespace ELNOVIK.ExileSkies
 			}//fn else if (Controller<UITargetingController>.Instance != null)
 
 			// A ship marked earlier explodes on the first hit after marking.
-			if (isMarkedForDestruction)
+			if (isMarkedForDestruction && !isDestroyed)
 			{
 				//first, only the client will present this
 				ShowVisualExplosion();
@@ -900,14 +900,15 @@ namespace ELNOVIK.ExileSkies
 
 			this.isBoostOverheated = isOverheated;
 
+			// Boost spin is removed whether overheat starts or ends, before overheat slows one
+			// propeller.
+			this.SetPropellerBoostVisual(false);
+
 			//this will make force overheat display on
 			this.ChangedOverheatMode(isOverheated);
 
 			//this will show/hide edge overheat effect
 			this.ShowBoostOverheatEffect();
-
-			// Boost spin is removed whether overheat starts or ends.
-			this.SetPropellerBoostVisual(false);
 
 			Controller<UIController>.Instance.BattleUI.OverheatRecoveryUI( isBoostOverheated );
 		}//fn RemoteBoostOverheatStatusChange
@@ -1381,6 +1382,12 @@ namespace ELNOVIK.ExileSkies
 			{
 				currentHeavyDamageEffect.Stop();
 				currentHeavyDamageEffect = null;
+			}
+
+			if (currentBoostingEffect != null)
+			{
+				currentBoostingEffect.Stop();
+				currentBoostingEffect = null;
 			}
 
 			ResetSounds();

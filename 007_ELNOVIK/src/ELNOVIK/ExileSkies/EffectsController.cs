@@ -37,7 +37,7 @@ namespace ELNOVIK.ExileSkies
 
         public ESEffect ShowEffect(string effectName, Vector3 position, Quaternion rotation = new Quaternion())
         {
-            return InitEffect(effectName, position, rotation);
+            return InitEffect(effectName, position, rotation.Equals(default(Quaternion)) ? Quaternion.identity : rotation);
         }
         
         private ESEffect InitEffect(string effectName, Vector3 position, Quaternion rotation)

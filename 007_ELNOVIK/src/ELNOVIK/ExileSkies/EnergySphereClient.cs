@@ -96,7 +96,7 @@ namespace ELNOVIK.ExileSkies {
 				
 				// Progress goes from 1 down to 0 over consumeTime; the Lerp factor 1 - lerpMult
 				// rises, so the sphere closes in faster as it nears the ship.
-				shrinkTime = Mathf.Clamp(shrinkTime - Time.deltaTime, 0, 5);
+				shrinkTime = Mathf.Clamp(shrinkTime - Time.deltaTime, 0, consumeTime);
 				
 				float lerpMult = shrinkTime / consumeTime;
 				

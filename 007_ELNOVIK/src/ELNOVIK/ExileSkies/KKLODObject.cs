@@ -63,6 +63,7 @@ namespace ELNOVIK.ExileSkies
                 
                 lodObjects[0].SetActive( true );
 
+                isRendering = false;
                 Destroy( this );
             }
             else

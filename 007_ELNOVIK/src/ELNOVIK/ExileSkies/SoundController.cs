@@ -82,7 +82,7 @@ namespace ELNOVIK.ExileSkies
             float distance;
             if(!GetDistanceFromCamera(position, out distance))
             {
-                distance = 1f;
+                distance = float.MaxValue;
             }
 
             if(!GetNormalizedDistance(ref distance))
@@ -163,8 +163,8 @@ namespace ELNOVIK.ExileSkies
 
         public void PlayShipToShipCollisionSE(byte level)
         {
-            sfxCollection.Play("ShipCrash");
             sfxCollection.player.SetSelectorLabel(shipCtrl, "LV" + level.ToString());
+            sfxCollection.Play("ShipCrash");
         }
 
         public void PlayProjectileMiss()

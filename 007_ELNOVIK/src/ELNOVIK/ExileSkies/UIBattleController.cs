@@ -186,6 +186,8 @@ namespace ELNOVIK.ExileSkies
         public void Reset()
         {
             StopAllCoroutines();
+            hpGradualUpdateCoroutine = null;
+            hpDmgUpdateCoroutine = null;
             StartCoroutine(debugUpdate());
             isBoostButtonDown = false;
 
@@ -493,7 +495,7 @@ namespace ELNOVIK.ExileSkies
                 return;
 
             uiCannonButton.interactable = isShootable;
-            uiMissileButton.interactable = mainTarget ? true : false;
+            uiMissileButton.interactable = mainTarget && !uiMissileButtonOverlay.gameObject.activeSelf;
         }
 
         public void SetCannonButtonReloadState(bool isInCooldown)

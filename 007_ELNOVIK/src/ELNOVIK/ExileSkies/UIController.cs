@@ -330,7 +330,17 @@ namespace ELNOVIK.ExileSkies
             }
             else
             {
-                NodeResponse nodeResponse = JsonUtility.FromJson<NodeResponse>(www.downloadHandler.text);
+                NodeResponse nodeResponse;
+                try
+                {
+                    nodeResponse = JsonUtility.FromJson<NodeResponse>(www.downloadHandler.text);
+                }
+                catch(ArgumentException)
+                {
+                    popupUI.ChangeLoadingText("Unknown error occured while connecting to game server.");
+                    ShowLobby(false);
+                    yield break;
+                }
 
                 switch(nodeResponse.Code)
                 {

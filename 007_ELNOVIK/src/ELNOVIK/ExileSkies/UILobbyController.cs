@@ -161,7 +161,7 @@ namespace ELNOVIK.ExileSkies
         public void AgreementsAgree()
         {
             Directory.CreateDirectory(Application.persistentDataPath + "/AGS");
-            File.Create(Application.persistentDataPath + "/AGS/es_agreement2.txt");
+            File.Create(Application.persistentDataPath + "/AGS/es_agreement2.txt").Dispose();
             PlayClickSound();
             uiAgreementsPanel.gameObject.SetActive(false);
         }
@@ -204,9 +204,11 @@ namespace ELNOVIK.ExileSkies
 
                 if (conCheck.isNetworkError || conCheck.error != null)
                 {
+                    conCheck.Dispose();
                     yield return new WaitForSecondsRealtime(0.5f);
                     continue;
                 }
+                conCheck.Dispose();
                 break;
             }
 

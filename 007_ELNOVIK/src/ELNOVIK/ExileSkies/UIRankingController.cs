@@ -59,9 +59,9 @@ namespace ELNOVIK.ExileSkies {
             int iter = mostPlayers - 1;
             for (int i = 1; iter >= 0; iter--, i++) {
                 KKOwner owner = items[iter].Value;
-                // The bump to 11 is checked only at iter 9, so it needs ten or more owners and the
+                // The bump to 11 is checked at place 10, so it needs ten or more owners and the
                 // player already listed.
-                if (iter == 9 && foundOurPlayer == true) {
+                if (i == 10 && foundOurPlayer == true) {
                     ++plusComparer;
                 }
                 // Rows past the cut-off are not drawn, but the player's rank and score are still

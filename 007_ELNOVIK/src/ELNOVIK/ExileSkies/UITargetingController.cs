@@ -391,9 +391,7 @@ namespace ELNOVIK.ExileSkies {
         void CheckMainTarget() {
             if (mainTargetHitzone == null)
                 return;
-            // The range check and screen position use GetLocalPosition, while the obstacle ray
-            // aims at GetGlobalPosition.
-            Vector3 tarWorldPos = mainTargetHitzone.GetLocalPosition();
+            Vector3 tarWorldPos = mainTargetHitzone.GetGlobalPosition();
             if (mainTargetHitzone.Ship.IsDestroyed || !ship.IsInTargetableRange(tarWorldPos)) {
                 mainTargetHitzone = null;
                 hitChance = 0f;

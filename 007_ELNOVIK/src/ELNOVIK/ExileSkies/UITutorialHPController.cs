@@ -52,6 +52,7 @@ namespace ELNOVIK.ExileSkies
 
             // Glow is cleared after two seconds, which also resyncs the damage bar with the full
             // HP bar.
+            CancelInvoke("GlowTimeOut");
             Invoke("GlowTimeOut", 2);
         }
 
