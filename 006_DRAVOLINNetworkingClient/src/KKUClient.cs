@@ -83,6 +83,11 @@ namespace DRAVOLIN.Networking.Client
             {
                 // Each pooled worker gets a 250000-byte buffer.
                 KNClientSetting clientSetting = new KNClientSetting(ip, port, 250000, registrationKey, registrationIV);
+                // a previous connection is closed before its client is replaced
+                if (_ClientLib != null)
+                {
+                    _ClientLib.Disconnect();
+                }
                 // init client lib
                 _ClientLib = new KNClient(clientSetting);
                 // prepare events
@@ -102,6 +107,10 @@ namespace DRAVOLIN.Networking.Client
             catch (Exception ex)
             {
                 Debug.LogError("[KKNetClient] base:Connect() - error " + ex);
+                if (OnFail != null)
+                {
+                    OnFail("Connection attemp failed");
+                }
             }
 
         }
@@ -214,6 +223,8 @@ namespace DRAVOLIN.Networking.Client
             if (world != null)
             {
                 world.Stop();
+                // the world still hears of the loss, as of a disconnection
+                world.OnDisconnect();
                 world = null;
             }
         }

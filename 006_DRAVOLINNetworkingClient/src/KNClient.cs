@@ -122,8 +122,8 @@ namespace DRAVOLIN.Networking.Client
                     webSocketParser.Send(socket, mw, true);
                     if (!webSocketParser.Receive(socket, mw))
                     {
-                        // Leaves without queuing any event, and isConnected stays false.
-                        return;
+                        // A control frame in place of the reply fails the attempt.
+                        throw new Exception("Recovery failed, no ACK-RECOVERY reply");
                     }
                     mw.AssignPrivateKeyBasedOnOther(secKey);
                     mw.DecryptMainWithPrivateKey(0, mw.Seek);
@@ -160,7 +160,10 @@ namespace DRAVOLIN.Networking.Client
                     NetHelper.MakeGreetingMessageRequest(mw, setting.RegistrationKey);
                     webSocketParser.Send(socket, mw, true);
                     mw.ResetSeeks();
-                    webSocketParser.Receive(socket, mw);
+                    if (!webSocketParser.Receive(socket, mw))
+                    {
+                        throw new Exception(Errors.NNC0004);
+                    }
                     mw.DecryptMain(0, mw.Seek, setting.RegistrationKey);
                     // The final 8 bytes are left out of the XOR pass.
                     mw.XORMainWithInner64bitKey(0, mw.Seek - 8);
@@ -195,6 +198,15 @@ namespace DRAVOLIN.Networking.Client
             catch (Exception e)
             {
                 Verbose.UError("[NNClient] _wsConnect() @ Init / registration - " + e);
+                // The attempt's worker and socket go before the failure is reported.
+                if (mw != null)
+                {
+                    mw.Free(false);
+                }
+                if (socket != null)
+                {
+                    socket.Close();
+                }
                 libraryEvents.Enqueue(new KNPendingAction(onConnectionFail));
                 return;
             }
@@ -207,7 +219,8 @@ namespace DRAVOLIN.Networking.Client
                 libraryEvents.Enqueue(new KNPendingAction(onConnectionSuccess));
                 while (isConnected)
                 {
-                    if (socket == null || !socket.Connected)
+                    // A socket that polls readable with nothing to read was closed by the server.
+                    if (socket == null || !socket.Connected || (socket.Poll(0, SelectMode.SelectRead) && socket.Available == 0))
                     {
                         break;
                     }
@@ -326,7 +339,7 @@ namespace DRAVOLIN.Networking.Client
                 MemoryWorker mw = (MemoryWorker)asyncResult.AsyncState; // get Data Worker
                 int sent = socket.EndSend(asyncResult); // end send of data
                 mw.Free(false); // Mark Data Worker as free to take in pool
-                bytesOut += sent;
+                Interlocked.Add(ref bytesOut, sent);
             }
             catch (Exception ex)
             {
@@ -352,22 +365,23 @@ namespace DRAVOLIN.Networking.Client
             sessionHash = null;
             if (socket.Connected)
             {
-                if (withResponse)
-                {
-                    webSocketParser.SendWebSocketClose(socket, true);
-                }
+                // A socket that already dropped may fail any of these; the close and the event still follow.
                 try
                 {
+                    if (withResponse)
+                    {
+                        webSocketParser.SendWebSocketClose(socket, true);
+                    }
                     if (socket.Connected)
                     {
                         socket.Shutdown(SocketShutdown.Both);
                     }
+                    socket.Disconnect(false);
                 }
                 catch (Exception)
                 {
                 }
             }
-            socket.Disconnect(false);
             socket.Close();
             statTimer.Stop();
             libraryEvents.Enqueue(new KNPendingAction(onDisconnection));

@@ -2,7 +2,7 @@ using DRAVOLIN.Memory;
 using DRAVOLIN.Reporter;
 using System;
 using System.Collections;
-using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Timers;
 
 namespace DRAVOLIN.Networking.Client
@@ -26,7 +26,7 @@ namespace DRAVOLIN.Networking.Client
         /// <summary>
         /// Filled by the listener thread and drained by CheckLibraryEvents on the game thread.
         /// </summary>
-        protected readonly Queue<KNPendingAction> libraryEvents = new Queue<KNPendingAction>(10);
+        protected readonly ConcurrentQueue<KNPendingAction> libraryEvents = new ConcurrentQueue<KNPendingAction>();
         protected readonly int TIMEOUT_LIMIT = 10;
         protected int timeouts = 0;
         /// <summary>
@@ -111,9 +111,8 @@ namespace DRAVOLIN.Networking.Client
         /// </summary>
         public void CheckLibraryEvents()
         {
-            while (libraryEvents.Count > 0)
+            while (libraryEvents.TryDequeue(out KNPendingAction action))
             {
-                KNPendingAction action = libraryEvents.Dequeue();
                 // A null entry stops draining, and any later entries stay queued.
                 if (action == null)
                 {

@@ -67,6 +67,20 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void LosingTheConnectionWithoutACloseFrameMidBattleReturnsToTheLobby()
+        {
+            LibraryTests.Relay relay = null;
+            using (var game = GameScene.Battle(s => { relay = new LibraryTests.Relay(s.GamePort); s.GwPayload = "127.0.0.1:" + relay.Port; }))
+            using (relay)
+            {
+                relay.Drop();
+                Assert.True(GameScene.Until(() => GameScene.IsActive("LoadingLabel"), 6f));
+                Assert.Matches("^(Connection to the game server lost.|Got disconnected.)$", GameScene.TextOf("LoadingLabel"));
+                Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby") && !GameScene.IsActive("Popup"), 5f));
+            }
+        }
+
+        [Fact]
         public void GatewayFailuresShowTheirMessageAndReturnToTheLobby()
         {
             using (var game = new GameScene())
