@@ -323,7 +323,7 @@ namespace ELNOVIK.ExileSkies
             UnityWebRequest www = UnityWebRequest.Post("http://" + Controller<ApplicationController>.Instance.Node + "/inner_gw.php", gwPostForm);
             yield return www.SendWebRequest();
  
-            if(www.isNetworkError)
+            if(www.isNetworkError || string.IsNullOrEmpty(www.downloadHandler.text))
             {
                 popupUI.ChangeLoadingText("Unknown error occured while connecting to game server.");
                 ShowLobby(false);
