@@ -544,8 +544,7 @@ namespace DRAVOLIN.Memory {
 		/// <param name="length"></param>
 		public void RandomBytesForMain (Int32 length) {
 			// Only whole groups of four are written, so length 10 writes 8 bytes and length 3
-			// writes nothing. The mask clears the top bit of every fourth byte (b3 < 128). i32 is
-			// static and shared by all workers.
+			// writes nothing. The mask clears the top bit of every fourth byte (b3 < 128).
 			Int32 i32Length = length / 4;
 			for (Int32 i = 0; i < i32Length; i++) {
 				i32.value = NextRandomInt32 () & Int32.MaxValue;
@@ -688,7 +687,7 @@ namespace DRAVOLIN.Memory {
 		/// <summary>
 		/// Used for faster memory access and random string generator in conjuction to rest of the code.
 		/// </summary>
-		static private UNI_int32 i32 = new UNI_int32 ();
+		private UNI_int32 i32 = new UNI_int32 ();
 
 		/// <summary>
 		/// For faster UInt/Int16 writes.

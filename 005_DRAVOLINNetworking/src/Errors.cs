@@ -22,9 +22,6 @@ namespace DRAVOLIN.Networking {
 		public const string NH0001	= "#NH0001";
 		public const string NH0002	= "#NH0002";
 		public const string NH0003	= "#NH0003";
-		/// <summary>
-		/// This shares its value with NH0003, so the two cannot be told apart.
-		/// </summary>
-		public const string NH0004	= "#NH0003";
+		public const string NH0004	= "#NH0004";
 	}
 }

@@ -343,9 +343,10 @@ namespace DRAVOLIN.Networking
 					else lodStructs[iLoop].gObject.SetActive(false);
 				}
 
-				// Beyond every level's distance, OnCulled fires only if a level had been shown.
+				// Beyond every level's distance, OnCulled fires only if a level had been shown, and
+				// the level is cleared so a return shows it again.
 				if (currentLodLevel != -1 && isCulled)
-					OnCulled();
+					LODHideAll();
 			}
 			else LODHideAll();
 		}
@@ -380,7 +381,7 @@ namespace DRAVOLIN.Networking
 			}
 
 			if (currentLodLevel != -1 && isCulled)
-				OnCulled();
+				LODHideAll();
 		}
 
 		protected virtual void OnUnCulled()

@@ -114,6 +114,7 @@ namespace DRAVOLIN.Networking {
 			id				= tID;
 			name			= tName;
 			this.manager	= manager;
+			SetJoinTime();
 			// OnOwnerCreate runs before the stats and AI flag are applied, so overrides see zeroed
 			// stats and isAi false here.
 			OnOwnerCreate();
@@ -138,7 +139,8 @@ namespace DRAVOLIN.Networking {
 		/// SetLevelTime.
 		/// </summary>
 		void SetJoinTime() {
-			stLevelTime [0]	= UnityEngine.Time.realtimeSinceStartup;
+			startTime		= UnityEngine.Time.realtimeSinceStartup;
+			stLevelTime [0]	= startTime;
 			stLevelTime [1] = 0.0f;
 			stLevelTime[2] = 0.0f;
 			stLevelTime[3] = 0.0f;
@@ -148,9 +150,11 @@ namespace DRAVOLIN.Networking {
 
 		void SetLevelTime() {
 			try {
-				// At level 1 this subtracts the absolute join time; at higher levels it subtracts
-				// the previous slot, which holds a duration rather than a timestamp.
-				float prev		= stLevelTime [level - 1];
+				// The previous level was reached at the join time plus the durations of the
+				// levels before it.
+				float prev		= stLevelTime [0];
+				for (int i = 1; i < level; i++)
+					prev		+= stLevelTime [i];
 				stLevelTime [level] = UnityEngine.Time.realtimeSinceStartup - prev;
 			} catch (Exception ex) {
 				// Levels above 5 index past the six slots; the exception is logged and swallowed
@@ -198,10 +202,9 @@ namespace DRAVOLIN.Networking {
 			StringBuilder		sb	= new StringBuilder();
 			sb.Append("{");
 			sb.Append("\"SID\":\"" + id + "\",");
-			sb.Append("\"NAME\":\"" + name + "\",");
+			sb.Append("\"NAME\":\"" + name.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",");
 			sb.Append("\"ISAI\":\"" + (isAi? 1:0) + "\",");
-			// startTime is never assigned in this class, so it stays 0 and this equals the whole
-			// time since startup.
+			// Measured from the join time that SetJoinTime stamps.
 			sb.Append("\"PLAY_TIME\":\"" + (UnityEngine.Time.realtimeSinceStartup - startTime) + "\",");
 			sb.Append("\"REASON\":\"" + endResult + "\",");
 

@@ -13,7 +13,7 @@ namespace DRAVOLIN.Networking
 	public sealed class KNPendingMessages
 	{
 		/// <summary>
-		/// Every access except Clear is made under this lock.
+		/// Every access is made under this lock.
 		/// </summary>
 		private readonly Queue<MemoryWorker> pendingWorkers = new Queue<MemoryWorker>();
 
@@ -37,13 +37,16 @@ namespace DRAVOLIN.Networking
 		{
 			// Each dequeued worker is freed before the queue is emptied, so queued workers go back
 			// to their pool.
-			int iMax = pendingWorkers.Count - 1;
-			for (int iLoop = iMax; iLoop >= 0; iLoop--)
+			lock (this.pendingWorkers)
 			{
-				MemoryWorker mwP = pendingWorkers.Dequeue();
-				mwP.Free(false);
+				int iMax = pendingWorkers.Count - 1;
+				for (int iLoop = iMax; iLoop >= 0; iLoop--)
+				{
+					MemoryWorker mwP = pendingWorkers.Dequeue();
+					mwP.Free(false);
+				}
+				this.pendingWorkers.Clear();
 			}
-			this.pendingWorkers.Clear();
 		}
 
 		/// <summary>
@@ -77,8 +80,8 @@ namespace DRAVOLIN.Networking
 				catch (Exception E)
 				{
 					string assembledException = "[NNPending] Get() - Exception " + E;
-					// Logs the first five bytes of the failing message. The call then returns
-					// false.
+					// Logs the first five bytes of the failing message and frees its worker. The
+					// call then returns false.
 					if (mw != null)
 						assembledException += "\nBytes # " + 
 							mw.Buffer[0] + " " +
@@ -87,6 +90,8 @@ namespace DRAVOLIN.Networking
 							mw.Buffer[3] + " " +
 							mw.Buffer[4];
 					Verbose.UError(assembledException);
+					if (mw != null)
+						mw.Free(false);
 					return false;
 				}
 			}

@@ -33,9 +33,8 @@ namespace DRAVOLIN.Networking
 
 			foreach (IPAddress ip in iphostEntry.AddressList) 
 			{
-				// The flag skips only IPv6 link-local entries. Other IPv6 addresses can still be
-				// returned.
-				if (ip.IsIPv6LinkLocal && ignoreIPv6) continue;
+				// The flag skips every IPv6 entry, so only an IPv4 address can be returned.
+				if (ip.AddressFamily == System.Net.Sockets.AddressFamily.InterNetworkV6 && ignoreIPv6) continue;
 				else
 				{
 					ipAddress = ip;

@@ -57,7 +57,8 @@ namespace DRAVOLIN.Networking
 
 		/// <summary>
 		/// COMMON public.<br/>
-		/// Sends the worker's data as web socket frames. On time out the worker is freed and FALSE is returned.
+		/// Sends the worker's data as web socket frames. On time out FALSE is returned, and the worker is freed
+		/// unless a callback was given: an asynchronous send still holds it and leaves it to the callback.
 		/// </summary>
 		/// <returns></returns>
 		public bool Send(Socket remoteSocket, MemoryWorker worker, bool maskFrame = true, AsyncCallback callback = null)
@@ -123,12 +124,12 @@ namespace DRAVOLIN.Networking
 			}
 			else
 			{
-				// The worker is passed as the async state. The wait lasts at most 500 ms.
+				// The worker is passed as the async state. The wait lasts at most 500 ms; after it the
+				// send goes on, and the callback still receives and frees the worker.
 				var iar = remoteSocket.BeginSend(worker.WorkBuffer, 0, worker.ScratchSeek, SocketFlags.None, callback, worker);
 				if (!iar.AsyncWaitHandle.WaitOne(500, true))
 				{
 					Verbose.ULog("[Net][WebSockets](Async) Send time out!");
-					worker.Free(false);
 					return false;
 				}
 			}
