@@ -93,7 +93,7 @@ namespace ELNOVIK.ExileSkies {
 			stringBuilder.Append("\"UTS\":\"" + UTime() + "\",");
 			// The integer Range excludes its upper bound, so this gives -99999 to 99998.
 			stringBuilder.Append("\"R\":\"" + UnityEngine.Random.Range(-99999, 99999) + "\",");
-			stringBuilder.Append("\"USER\":\"" + username + "\",");
+			stringBuilder.Append("\"USER\":\"" + username.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",");
 			stringBuilder.Append("\"DEVICE_MODEL\":\"" + SystemInfo.deviceModel + "\",");
 			stringBuilder.Append("\"OS\":\"" + SystemInfo.operatingSystem + "\",");
 			// The last entry has no trailing comma; keep it that way when adding fields.
@@ -107,7 +107,7 @@ namespace ELNOVIK.ExileSkies {
 			stringBuilder.Append("{");
 			stringBuilder.Append("\"UTS\":\"" + UTime() + "\",");
 			stringBuilder.Append("\"R\":\"" + UnityEngine.Random.Range(-99999, 99999) + "\",");
-			stringBuilder.Append("\"USER\":\"" + username + "\",");
+			stringBuilder.Append("\"USER\":\"" + username.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\",");
 			stringBuilder.Append("\"SESSION_ID\":\"" + sessionId + "\",");
 			stringBuilder.Append("\"GAME_SESSIONS\":\"" + gameSessionCount + "\",");
 			stringBuilder.Append("\"APP_VER\":\"" + Controller<VersionController>.Instance.Version + "\",");
