@@ -263,7 +263,7 @@ namespace Game.Tests
                 StandIn.Pause();
                 Assert.True(GameScene.Until(() => GameScene.IsActive("LoadingLabel"), 2f));
                 Assert.Equal("The application was suspended. Returning to main menu.", GameScene.TextOf("LoadingLabel"));
-                Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby") && !GameScene.IsActive("Popup"), 5f));
+                Assert.True(GameScene.InLobby());
                 Assert.True(GameScene.Until(() => game.Log.Contains("left: APP_ENTERED_BG") || game.Log.Contains("left: LOGOUT"), 3f));
             }
         }

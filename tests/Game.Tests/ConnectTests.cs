@@ -36,7 +36,7 @@ namespace Game.Tests
             {
                 StandIn.Click("DisconnectButton");
                 Assert.True(LoadingLabelShows("Back/Quit button pressed."));
-                Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby") && !GameScene.IsActive("Popup"), 5f));
+                Assert.True(GameScene.InLobby());
                 Assert.EndsWith(">1</color></b> of 2", GameScene.TextOf("BestRank"));
                 Assert.True(GameScene.Until(() => game.Log.Contains("sent a close frame"), 3f));
 
@@ -48,21 +48,21 @@ namespace Game.Tests
             }
         }
 
+        // The loss is told on the loading popup, then the lobby is back.
+        static void LossShownAndBackInTheLobby()
+        {
+            Assert.True(GameScene.Until(() => GameScene.IsActive("LoadingLabel"), 6f));
+            Assert.Matches("^(Connection to the game server lost.|Got disconnected.)$", GameScene.TextOf("LoadingLabel"));
+            Assert.True(GameScene.InLobby());
+        }
+
         [Fact]
         public void LosingTheServerMidBattleReturnsToTheLobby()
         {
-            var game = new GameScene();
-            Server.StandInServer server = game.Serve();
-            using (game)
+            using (var game = GameScene.Battle())
             {
-                game.Start();
-                PlayerPrefs.SetInt("CmpTut", 1);
-                StandIn.Click("BattleButton");
-                Assert.True(GameScene.InBattle());
-                server.Stop();
-                Assert.True(GameScene.Until(() => GameScene.IsActive("LoadingLabel"), 6f));
-                Assert.Matches("^(Connection to the game server lost.|Got disconnected.)$", GameScene.TextOf("LoadingLabel"));
-                Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby") && !GameScene.IsActive("Popup"), 5f));
+                game.GameServer.Stop();
+                LossShownAndBackInTheLobby();
             }
         }
 
@@ -74,9 +74,7 @@ namespace Game.Tests
             using (relay)
             {
                 relay.Drop();
-                Assert.True(GameScene.Until(() => GameScene.IsActive("LoadingLabel"), 6f));
-                Assert.Matches("^(Connection to the game server lost.|Got disconnected.)$", GameScene.TextOf("LoadingLabel"));
-                Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby") && !GameScene.IsActive("Popup"), 5f));
+                LossShownAndBackInTheLobby();
             }
         }
 
@@ -89,12 +87,12 @@ namespace Game.Tests
                 PlayerPrefs.SetInt("CmpTut", 1);
                 StandIn.Click("BattleButton");
                 Assert.True(LoadingLabelShows("Could not connect to the internet"));
-                Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby") && !GameScene.IsActive("Popup"), 5f));
+                Assert.True(GameScene.InLobby());
             }
             using (var game = GameScene.Battle(awaitHud: false, configure: s => { s.GwCode = 3; s.GwMessage = "Server full"; }))
             {
                 Assert.True(LoadingLabelShows("3 : Server full"));
-                Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby") && !GameScene.IsActive("Popup"), 5f));
+                Assert.True(GameScene.InLobby());
             }
             using (var game = GameScene.Battle(awaitHud: false, configure: s => { s.GwCode = -5; s.GwMessage = "Please update"; s.GwPayload = "http://localhost/update"; }))
             {
@@ -132,7 +130,7 @@ namespace Game.Tests
                 PlayerPrefs.SetInt("CmpTut", 1);
                 StandIn.Click("BattleButton");
                 Assert.True(LoadingLabelShows("Unknown error occured while connecting to game server."));
-                Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby") && !GameScene.IsActive("Popup"), 5f));
+                Assert.True(GameScene.InLobby());
             }
         }
     }

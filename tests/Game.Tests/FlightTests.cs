@@ -237,7 +237,7 @@ namespace Game.Tests
                 Assert.True(GameScene.Until(() => ship.IsDestroyed, 1f));
                 Assert.True(GameScene.Until(() => GameScene.IsActive("LoadingLabel"), 4f));
                 Assert.Equal("Ship destroyed by collision with the ground!", GameScene.TextOf("LoadingLabel"));
-                Assert.True(GameScene.Until(() => GameScene.IsActive("Lobby") && !GameScene.IsActive("Popup"), 5f));
+                Assert.True(GameScene.InLobby());
                 Assert.NotEqual("", GameScene.TextOf("LastScore"));
                 Assert.True(GameScene.Until(() => game.Log.Contains("esGData report: {"), 5f));
                 Assert.Contains("\"GAME_REASON\":\"LAND_COLLISION\"", game.Log);

@@ -78,6 +78,11 @@ namespace Game.Tests
             return Until(() => IsActive("BattleHUD") && !IsActive("Popup"), 15f);
         }
 
+        public static bool InLobby(float seconds = 5f)
+        {
+            return Until(() => IsActive("Lobby") && !IsActive("Popup"), seconds);
+        }
+
         /// <summary>
         /// Runs frames in real time until the condition holds; false when the time runs out first.
         /// </summary>
