@@ -52,7 +52,7 @@ public class KKFPS : MonoBehaviour
 			this.lastTime = Time.realtimeSinceStartup;
 
 			// Frames over elapsed seconds: 30 frames in 0.5 s shows "60.0 FPS".
-			string fps = string.Format("{0:0.0} FPS", (float)(diff / timeDiff));
+			string fps = string.Format("{0:0.0} FPS", diff / timeDiff);
 
 			this.fpsLabel.text = fps;
 		}
