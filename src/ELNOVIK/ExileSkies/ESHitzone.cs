@@ -60,7 +60,7 @@ namespace ELNOVIK.ExileSkies
 		//-------------------------------------------------------------------------
 		public bool isHitzonesCollider(CapsuleCollider col)
 		{
-			return (this.collider == col) ? true : false;
+			return this.collider == col;
 		}
 		//-------------------------------------------------------------------------
 		public Vector3 GetGlobalPosition()

@@ -244,7 +244,7 @@ namespace ELNOVIK.ExileSkies
 		{
 			float dist = Vector3.Distance(this.transform.position, target);
 			// Inclusive check: a target exactly at maxTargetingDistance counts as in range.
-			return (dist <= this.maxTargetingDistance) ? true : false;
+			return dist <= this.maxTargetingDistance;
 		}
 		//-------------------------------------------------------------------------
 		public ESHitzone GetHitzoneByCollider(Collider col)

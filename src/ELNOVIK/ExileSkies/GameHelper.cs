@@ -24,7 +24,7 @@ namespace ELNOVIK.ExileSkies
 		public static bool IsInRange(Vector3 posA, Vector3 posB, float distance)
 		{
 			// Inclusive check: a distance exactly equal to the limit counts as in range.
-			return (Vector3.Distance(posA, posB) <= distance)? true : false;
+			return Vector3.Distance(posA, posB) <= distance;
 		}
 
 		public static bool IsInArc(Vector3 diff, Transform target, float minArc, float maxArc)
