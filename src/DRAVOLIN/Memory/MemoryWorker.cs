@@ -139,7 +139,7 @@ namespace DRAVOLIN.Memory {
 			// buffers.
 			ResetSeeks ();
 
-			worker = (MemoryWorker)this;
+			worker = this;
 			return true;
 		}
 
