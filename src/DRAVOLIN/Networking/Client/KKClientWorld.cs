@@ -25,7 +25,7 @@ namespace DRAVOLIN.Networking.Client
         [SerializeField] protected Transform staticObjectsTransform;
         [SerializeField] protected Transform dynamicObjectsTransform;
         protected readonly System.Random rand = new System.Random();
-        [NonSerialized] protected readonly MemoryWorkerPool workerPool = new MemoryWorkerPool(10, 65535);
+        [NonSerialized] protected readonly MemoryWorkerPool workerPool = new MemoryWorkerPool(10, MemoryWorker.DEFAULT_BUFFER_SIZE);
 
         #region Inits
         public virtual void Init(KKUClient client, int sessionId)
