@@ -61,7 +61,7 @@ namespace ELNOVIK.ExileSkies {
         }
 
         public override void OnDisconnect(){
-            if (Controller<UIController>.Instance.leftReason == ((EXILE_SKIES_DEATH_REASON)0)) { 
+            if (Controller<UIController>.Instance.leftReason == EXILE_SKIES_DEATH_REASON.UNKNOWN) { 
                 Controller<UIController>.Instance.leftReason = (EXILE_SKIES_DEATH_REASON.DISCONNECT);
             }
             Controller<UIController>.Instance.DisconnectFromGameInstance();
@@ -237,7 +237,7 @@ namespace ELNOVIK.ExileSkies {
         private void CompileClientData() { 
             MemoryWorker worker = workerPool.GetVacantWorker();
             // Single leading byte written ahead of the packed events.
-            worker.Write((byte)0x32); //seek 1
+            worker.Write((byte)EXILE_SKIES_MESSAGE.EVENTS); //seek 1
 
             // Steering and pose are sent only while a ship reference exists; queued events are
             // still packed and sent either way.
