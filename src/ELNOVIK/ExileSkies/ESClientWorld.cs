@@ -62,7 +62,7 @@ namespace ELNOVIK.ExileSkies {
 
         public override void OnDisconnect(){
             if (Controller<UIController>.Instance.leftReason == EXILE_SKIES_DEATH_REASON.UNKNOWN) { 
-                Controller<UIController>.Instance.leftReason = (EXILE_SKIES_DEATH_REASON.DISCONNECT);
+                Controller<UIController>.Instance.leftReason = EXILE_SKIES_DEATH_REASON.DISCONNECT;
             }
             Controller<UIController>.Instance.DisconnectFromGameInstance();
         }
@@ -148,7 +148,7 @@ namespace ELNOVIK.ExileSkies {
                 // seconds with no server message end the session. WaitForSecondsRealtime keeps
                 // counting when Time.timeScale is zero.
                 if ((++timeoutSeconds) >= 3) {
-                    Controller<UIController>.Instance.leftReason = (EXILE_SKIES_DEATH_REASON.TIMEOUT);
+                    Controller<UIController>.Instance.leftReason = EXILE_SKIES_DEATH_REASON.TIMEOUT;
                     Controller<UIController>.Instance.DisconnectFromGameInstance();
                     break;
                 }
@@ -595,7 +595,7 @@ namespace ELNOVIK.ExileSkies {
                                 var aggressor = ownerManager.GetOwnerById(death_AggressorOwnerId);
                                 if (aggressor != null)  aggressorName = aggressor.Name;
                             }
-                            Controller<UIController>.Instance.leftReason = (deathReason);
+                            Controller<UIController>.Instance.leftReason = deathReason;
                             Controller<UIController>.Instance.aggressorName = aggressorName;
                             ship.MarkForExplosionOnNextHit(deathReason);
                         }
@@ -721,10 +721,10 @@ namespace ELNOVIK.ExileSkies {
                         if (isMyShip) {
                             // Uses the own ship's level; the shooter is known to be this ship
                             // here.
-                            Controller<SoundController>.Instance.PlayPlayerShipShoot((ship.ShipLevel));
+                            Controller<SoundController>.Instance.PlayPlayerShipShoot(ship.ShipLevel);
                         }
                         else {
-                            Controller<SoundController>.Instance.PlayEnemyShipShoot((shooterShip.ShipLevel), shooterShip.transform.position);
+                            Controller<SoundController>.Instance.PlayEnemyShipShoot(shooterShip.ShipLevel, shooterShip.transform.position);
                         }
 
                     break;
@@ -871,7 +871,7 @@ namespace ELNOVIK.ExileSkies {
         public void CompilePendingLandCollisions(byte times) {
             if (times > 0) {
                 var evnt = eventsManager.GetVacant();
-                evnt.Add((byte)times);
+                evnt.Add(times);
                 evnt.TagAndSeal(ESEventTag.CLIENT_SHIP_COLLISIONS_LAND_PENDING);
             }
         }
