@@ -92,9 +92,9 @@ namespace ELNOVIK.ExileSkies {
 
             // Length-prefixed table of experience thresholds, one ushort per level; a byte count
             // caps the table at 255 levels. GetExpProgress indexes it by level.
-            byte     nob = worker.ReadByte();
-            expRequirementsforLevel = new ushort[nob];
-            for (int i = 0; i < nob; i++) expRequirementsforLevel[i] = worker.ReadUInt16();
+            byte     levelCount = worker.ReadByte();
+            expRequirementsforLevel = new ushort[levelCount];
+            for (int i = 0; i < levelCount; i++) expRequirementsforLevel[i] = worker.ReadUInt16();
 
             // The own ship is looked up only after all objects are unpacked above, so the id sent
             // first in the payload can resolve here.
@@ -305,8 +305,8 @@ namespace ELNOVIK.ExileSkies {
                         break;
                     }
                 case EXILE_SKIES_EVENT.PLAYER_JOIN: {
-                        ushort nsOwn = worker.ReadUInt16();
-                        ushort nsObj = worker.ReadUInt16();
+                        ushort playerAssetId = worker.ReadUInt16();
+                        ushort playerObjectId = worker.ReadUInt16();
                         Vector3     spawnPos = worker.ReadVec3();
                         Quaternion  spawnRot = Quaternion.Euler(worker.ReadVec3());
 
@@ -316,7 +316,7 @@ namespace ELNOVIK.ExileSkies {
                         // package.
                         if (owner.Id == this.clientSessionId) return;
 
-                        var newPlayer = objectManager.AllocateObjectWithData(dynamicObjectsTransform, nsOwn, nsObj, spawnPos, spawnRot, owner);
+                        var newPlayer = objectManager.AllocateObjectWithData(dynamicObjectsTransform, playerAssetId, playerObjectId, spawnPos, spawnRot, owner);
                         if (newPlayer == null) {
                             // The exception is caught per event in ProcessMessage; the owner is
                             // then never added to the list.
@@ -355,7 +355,7 @@ namespace ELNOVIK.ExileSkies {
                   
                     ushort oldShipObjId   = worker.ReadUInt16();
                     ushort newShipObjId   = worker.ReadUInt16();
-                    ushort newShipAseId   = worker.ReadUInt16();
+                    ushort newShipAssetId = worker.ReadUInt16();
                     Vector3 sPos        = worker.ReadVec3();
                     Vector3 sRot        = worker.ReadVec3();
                     ushort newMaxHpValue  = worker.ReadUInt16();
@@ -377,7 +377,7 @@ namespace ELNOVIK.ExileSkies {
                             // Captured before the delay; the owner is taken from the old ship, so
                             // it must still hold one when the delayed code runs.
                             KKOwner owner = oldShip.Owner;
-                            KKNetObject newShipObj = this.objectManager.AllocateObjectWithData(dynamicObjectsTransform, newShipAseId, newShipObjId, sPos, Quaternion.Euler(sRot), owner);
+                            KKNetObject newShipObj = this.objectManager.AllocateObjectWithData(dynamicObjectsTransform, newShipAssetId, newShipObjId, sPos, Quaternion.Euler(sRot), owner);
 
                             Controller<UIController>.Instance.TargetCtrl.RemoveAggressor(oldShipObjId);
 
@@ -399,7 +399,7 @@ namespace ELNOVIK.ExileSkies {
                     }
                     else {
                         KKOwner owner = oldShip.Owner;
-                        KKNetObject newShipObj = this.objectManager.AllocateObjectWithData(dynamicObjectsTransform, newShipAseId, newShipObjId, sPos, Quaternion.Euler(sRot), owner);
+                        KKNetObject newShipObj = this.objectManager.AllocateObjectWithData(dynamicObjectsTransform, newShipAssetId, newShipObjId, sPos, Quaternion.Euler(sRot), owner);
 
                         Controller<UIController>.Instance.TargetCtrl.RemoveAggressor(oldShipObjId);
 
