@@ -511,7 +511,7 @@ namespace ELNOVIK.ExileSkies {
                     }
                     break;
                 case EXILE_SKIES_EVENT.HEAT_UPDATE: {
-                        // Same layout as AGGRESSOR_SYNC: 4 bytes per object/heat pair, count
+                        // Same layout as TARGET_TAG: 4 bytes per object/heat pair, count
                         // derived from the length.
                         var n = eventLength / 4; //ushort bytes x2 = 4 bytes
                         for (int i = 0; i < n; i++) {
