@@ -9,7 +9,7 @@ namespace ELNOVIK.ExileSkies
     {
         public const string ERROR_BOOST_IS_OVERHEATED = "Repair your engine before boosting it.";
         public const string ERROR_NO_VALID_TARGET = "No valid target!";
-        public const string ERROR_LOOKING_IN_PROGRESS = "Wait for your cannons to lock onto the target.";
+        public const string ERROR_LOCKING_IN_PROGRESS = "Wait for your cannons to lock onto the target.";
         public const string ERROR_MISSILE_IS_RELOADING = "Missile is reloading!";
         public const string ERROR_CANNON_IS_RELOADING = "Cannon is reloading!";
         public const string ERROR_TARGET_OUT_OF_RANGE = "Target out of cannon shooting area.";
