@@ -61,8 +61,8 @@ namespace ELNOVIK.ExileSkies {
         }
 
         public override void OnDisconnect(){
-            if (Controller<UIController>.Instance.leftReason == ((EXILE_SKIES_DEATH_REASON)0)) { 
-                Controller<UIController>.Instance.leftReason = (EXILE_SKIES_DEATH_REASON.DISCONNECT);
+            if (Controller<UIController>.Instance.leftReason == EXILE_SKIES_DEATH_REASON.UNKNOWN) { 
+                Controller<UIController>.Instance.leftReason = EXILE_SKIES_DEATH_REASON.DISCONNECT;
             }
             Controller<UIController>.Instance.DisconnectFromGameInstance();
         }
@@ -92,9 +92,9 @@ namespace ELNOVIK.ExileSkies {
 
             // Length-prefixed table of experience thresholds, one ushort per level; a byte count
             // caps the table at 255 levels. GetExpProgress indexes it by level.
-            byte     nob = worker.ReadByte();
-            expRequirementsforLevel = new ushort[nob];
-            for (int i = 0; i < nob; i++) expRequirementsforLevel[i] = worker.ReadUInt16();
+            byte     levelCount = worker.ReadByte();
+            expRequirementsforLevel = new ushort[levelCount];
+            for (int i = 0; i < levelCount; i++) expRequirementsforLevel[i] = worker.ReadUInt16();
 
             // The own ship is looked up only after all objects are unpacked above, so the id sent
             // first in the payload can resolve here.
@@ -148,7 +148,7 @@ namespace ELNOVIK.ExileSkies {
                 // seconds with no server message end the session. WaitForSecondsRealtime keeps
                 // counting when Time.timeScale is zero.
                 if ((++timeoutSeconds) >= 3) {
-                    Controller<UIController>.Instance.leftReason = (EXILE_SKIES_DEATH_REASON.TIMEOUT);
+                    Controller<UIController>.Instance.leftReason = EXILE_SKIES_DEATH_REASON.TIMEOUT;
                     Controller<UIController>.Instance.DisconnectFromGameInstance();
                     break;
                 }
@@ -237,7 +237,7 @@ namespace ELNOVIK.ExileSkies {
         private void CompileClientData() { 
             MemoryWorker worker = workerPool.GetVacantWorker();
             // Single leading byte written ahead of the packed events.
-            worker.Write((byte)0x32); //seek 1
+            worker.Write((byte)EXILE_SKIES_MESSAGE.EVENTS); //seek 1
 
             // Steering and pose are sent only while a ship reference exists; queued events are
             // still packed and sent either way.
@@ -305,8 +305,8 @@ namespace ELNOVIK.ExileSkies {
                         break;
                     }
                 case EXILE_SKIES_EVENT.PLAYER_JOIN: {
-                        ushort nsOwn = worker.ReadUInt16();
-                        ushort nsObj = worker.ReadUInt16();
+                        ushort playerAssetId = worker.ReadUInt16();
+                        ushort playerObjectId = worker.ReadUInt16();
                         Vector3     spawnPos = worker.ReadVec3();
                         Quaternion  spawnRot = Quaternion.Euler(worker.ReadVec3());
 
@@ -316,7 +316,7 @@ namespace ELNOVIK.ExileSkies {
                         // package.
                         if (owner.Id == this.clientSessionId) return;
 
-                        var newPlayer = objectManager.AllocateObjectWithData(dynamicObjectsTransform, nsOwn, nsObj, spawnPos, spawnRot, owner);
+                        var newPlayer = objectManager.AllocateObjectWithData(dynamicObjectsTransform, playerAssetId, playerObjectId, spawnPos, spawnRot, owner);
                         if (newPlayer == null) {
                             // The exception is caught per event in ProcessMessage; the owner is
                             // then never added to the list.
@@ -355,7 +355,7 @@ namespace ELNOVIK.ExileSkies {
                   
                     ushort oldShipObjId   = worker.ReadUInt16();
                     ushort newShipObjId   = worker.ReadUInt16();
-                    ushort newShipAseId   = worker.ReadUInt16();
+                    ushort newShipAssetId = worker.ReadUInt16();
                     Vector3 sPos        = worker.ReadVec3();
                     Vector3 sRot        = worker.ReadVec3();
                     ushort newMaxHpValue  = worker.ReadUInt16();
@@ -377,7 +377,7 @@ namespace ELNOVIK.ExileSkies {
                             // Captured before the delay; the owner is taken from the old ship, so
                             // it must still hold one when the delayed code runs.
                             KKOwner owner = oldShip.Owner;
-                            KKNetObject newShipObj = this.objectManager.AllocateObjectWithData(dynamicObjectsTransform, newShipAseId, newShipObjId, sPos, Quaternion.Euler(sRot), owner);
+                            KKNetObject newShipObj = this.objectManager.AllocateObjectWithData(dynamicObjectsTransform, newShipAssetId, newShipObjId, sPos, Quaternion.Euler(sRot), owner);
 
                             Controller<UIController>.Instance.TargetCtrl.RemoveAggressor(oldShipObjId);
 
@@ -399,7 +399,7 @@ namespace ELNOVIK.ExileSkies {
                     }
                     else {
                         KKOwner owner = oldShip.Owner;
-                        KKNetObject newShipObj = this.objectManager.AllocateObjectWithData(dynamicObjectsTransform, newShipAseId, newShipObjId, sPos, Quaternion.Euler(sRot), owner);
+                        KKNetObject newShipObj = this.objectManager.AllocateObjectWithData(dynamicObjectsTransform, newShipAssetId, newShipObjId, sPos, Quaternion.Euler(sRot), owner);
 
                         Controller<UIController>.Instance.TargetCtrl.RemoveAggressor(oldShipObjId);
 
@@ -511,7 +511,7 @@ namespace ELNOVIK.ExileSkies {
                     }
                     break;
                 case EXILE_SKIES_EVENT.HEAT_UPDATE: {
-                        // Same layout as AGGRESSOR_SYNC: 4 bytes per object/heat pair, count
+                        // Same layout as TARGET_TAG: 4 bytes per object/heat pair, count
                         // derived from the length.
                         var n = eventLength / 4; //ushort bytes x2 = 4 bytes
                         for (int i = 0; i < n; i++) {
@@ -595,7 +595,7 @@ namespace ELNOVIK.ExileSkies {
                                 var aggressor = ownerManager.GetOwnerById(death_AggressorOwnerId);
                                 if (aggressor != null)  aggressorName = aggressor.Name;
                             }
-                            Controller<UIController>.Instance.leftReason = (deathReason);
+                            Controller<UIController>.Instance.leftReason = deathReason;
                             Controller<UIController>.Instance.aggressorName = aggressorName;
                             ship.MarkForExplosionOnNextHit(deathReason);
                         }
@@ -721,10 +721,10 @@ namespace ELNOVIK.ExileSkies {
                         if (isMyShip) {
                             // Uses the own ship's level; the shooter is known to be this ship
                             // here.
-                            Controller<SoundController>.Instance.PlayPlayerShipShoot((ship.ShipLevel));
+                            Controller<SoundController>.Instance.PlayPlayerShipShoot(ship.ShipLevel);
                         }
                         else {
-                            Controller<SoundController>.Instance.PlayEnemyShipShoot((shooterShip.ShipLevel), shooterShip.transform.position);
+                            Controller<SoundController>.Instance.PlayEnemyShipShoot(shooterShip.ShipLevel, shooterShip.transform.position);
                         }
 
                     break;
@@ -871,7 +871,7 @@ namespace ELNOVIK.ExileSkies {
         public void CompilePendingLandCollisions(byte times) {
             if (times > 0) {
                 var evnt = eventsManager.GetVacant();
-                evnt.Add((byte)times);
+                evnt.Add(times);
                 evnt.TagAndSeal(ESEventTag.CLIENT_SHIP_COLLISIONS_LAND_PENDING);
             }
         }
