@@ -63,7 +63,7 @@ namespace DRAVOLIN.Networking {
 				return;
 			}
 			// Payload length excludes the header; it must fit in a ushort.
-			int updLength	= (int) worker.Seek - 3;
+			int updLength	= worker.Seek - 3;
 			worker.SetSeek	(0);
 			worker.Write	(tag);
 			worker.Write	((ushort) updLength);
@@ -80,7 +80,7 @@ namespace DRAVOLIN.Networking {
 				Debug.LogWarning("[NetSuite][NetEvent] TagAndSeal(" + tag +") state is not reserved! State: " + state);
 				return;
 			}
-			int updLength	= (int) worker.Seek - 3;
+			int updLength	= worker.Seek - 3;
 			worker.SetSeek	(0);
 			worker.Write	(tag);
 			worker.Write	((ushort) updLength);
