@@ -4,12 +4,12 @@ using DRAVOLIN.Memory;
 namespace DRAVOLIN.Networking {
 	public sealed class KKNetEventsManager {
 		private readonly KKNetEvent[] pool = null;
-		private readonly int poolCapacity;
+		private readonly int lastPoolIndex;
 
 		public KKNetEventsManager(int capacity = 1000 , int bufferSize = 32767) {
 			pool			= new KKNetEvent[capacity];
 			// Holds the last valid index, not the count.
-			poolCapacity	= capacity - 1;
+			lastPoolIndex	= capacity - 1;
 
 			for (int i = 0; i < capacity; i++) {
 				pool[i]		= new KKNetEvent(this , bufferSize);
@@ -18,7 +18,7 @@ namespace DRAVOLIN.Networking {
 
 		public KKNetEvent GetVacant() {
 			// Searches from the end of the pool, so high slots are reused first.
-			for (int i = poolCapacity; i >= 0; i--) {
+			for (int i = lastPoolIndex; i >= 0; i--) {
 				KKNetEvent evt;
 				if ( pool[i].TryToReserve(out evt) ) {
 					return evt;
@@ -37,7 +37,7 @@ namespace DRAVOLIN.Networking {
 
 			// Leaves room for the ushort event count, which is filled in after the loop.
 			worker.ForwardSeekBy (2);
-			for (int i = poolCapacity; i >= 0; i--) {
+			for (int i = lastPoolIndex; i >= 0; i--) {
 				if ( pool[i].State == NETEVENT_STATE.PENDING ) {
 					// Copies header plus payload and returns the event to VACANT.
 					pool[i].ImprintAndFree(worker);
