@@ -295,10 +295,10 @@ namespace DRAVOLIN.Networking
 		{
 			Vector3 thisPosition = this.transform.position;
 			Vector3 cameraPosition = camTran.position;
-			// Despite the name, this is the plain distance, compared directly to each level's
+			// This is the plain distance, compared directly to each level's
 			// distance. The first level with a larger distance wins, so levels should be ordered
 			// nearest first.
-			float distanceSqrt = Vector3.Distance(thisPosition, cameraPosition);
+			float distance = Vector3.Distance(thisPosition, cameraPosition);
 
 			isCulled = true;
 
@@ -324,7 +324,7 @@ namespace DRAVOLIN.Networking
 			{
 				for (int iLoop = 0; iLoop < levels; iLoop++)
 				{
-					if (distanceSqrt < lodStructs[iLoop].distance)
+					if (distance < lodStructs[iLoop].distance)
 					{
 						if (currentLodLevel != iLoop)
 						{
@@ -355,13 +355,13 @@ namespace DRAVOLIN.Networking
 		{
 			Vector3 thisPosition = this.transform.position;
 			Vector3 cameraPosition = camTran.position;
-			float distanceSqrt = Vector3.Distance(thisPosition, cameraPosition);
+			float distance = Vector3.Distance(thisPosition, cameraPosition);
 
 			isCulled = true;
 
 			for (int iLoop = 0; iLoop < levels; iLoop++)
 			{
-				if (distanceSqrt < lodStructs[iLoop].distance)
+				if (distance < lodStructs[iLoop].distance)
 				{
 					if (currentLodLevel != iLoop)
 					{
