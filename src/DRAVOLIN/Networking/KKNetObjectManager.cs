@@ -634,7 +634,6 @@ namespace DRAVOLIN.Networking
         {
             int packed							= 0;
 
-            int count							= objects.Count;
             // The count is cast to ushort, so more than 65535 entries would wrap. Ids are also
             // ushort, which keeps the dictionary within that range.
             worker.Write((ushort)objects.Count);
@@ -650,8 +649,6 @@ namespace DRAVOLIN.Networking
         public int PackDynamicObjects (MemoryWorker worker)
         {
             ushort packed						= 0;
-
-            int count							= objects.Count;
 
             // The count is not known until the loop ends, so two bytes are reserved here. The
             // count is written back into them afterwards and the seek is restored. For example,
