@@ -108,7 +108,7 @@ namespace DRAVOLIN.Networking {
 			uint		tKills			= worker.ReadUInt32();
 			uint		tDeaths			= worker.ReadUInt32();
 			// Only a byte of exactly 1 reads as AI; any other value reads as human.
-			bool		tIsAi			= worker.ReadByte() == 1? true : false;
+			bool		tIsAi			= worker.ReadByte() == 1;
 			string		tName			= worker.ReadString();
 
 			id				= tID;
