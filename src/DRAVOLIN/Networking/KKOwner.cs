@@ -209,7 +209,7 @@ namespace DRAVOLIN.Networking {
 			sb.Append("\"REASON\":\"" + endResult + "\",");
 
 			int		count = 0;
-			int		bCount2 = 0;
+			int		byteCount = 0;
 			sb.Append("\"PLAY_TIME_PER_LEVEL\":\"");
 			for (int i = 0; i < 6; i++) {
 				if (i == 0) {
@@ -231,29 +231,29 @@ namespace DRAVOLIN.Networking {
 				List<UnityEngine.Vector3> lPos = pair.Value;
 				for (int i = 0; i < count; i++) {
 					v3.value		= lPos[i];
-					buffer[bCount2++] = v3.x0;
-					buffer[bCount2++] = v3.x1;
-					buffer[bCount2++] = v3.x2;
-					buffer[bCount2++] = v3.x3;
-					buffer[bCount2++] = v3.y0;
-					buffer[bCount2++] = v3.y1;
-					buffer[bCount2++] = v3.y2;
-					buffer[bCount2++] = v3.y3;
-					buffer[bCount2++] = v3.z0;
-					buffer[bCount2++] = v3.z1;
-					buffer[bCount2++] = v3.z2;
-					buffer[bCount2++] = v3.z3;
+					buffer[byteCount++] = v3.x0;
+					buffer[byteCount++] = v3.x1;
+					buffer[byteCount++] = v3.x2;
+					buffer[byteCount++] = v3.x3;
+					buffer[byteCount++] = v3.y0;
+					buffer[byteCount++] = v3.y1;
+					buffer[byteCount++] = v3.y2;
+					buffer[byteCount++] = v3.y3;
+					buffer[byteCount++] = v3.z0;
+					buffer[byteCount++] = v3.z1;
+					buffer[byteCount++] = v3.z2;
+					buffer[byteCount++] = v3.z3;
 				}
 				if (count != 0) {
 					// URL-safe Base64 with padding stripped; each level's block is followed by a
 					// space, so empty levels show as bare spaces.
-					string		r = Convert.ToBase64String(buffer , 0 , bCount2);
+					string		r = Convert.ToBase64String(buffer , 0 , byteCount);
 					r = r.Replace ("=", string.Empty).Replace ("/", "_").Replace ("+", "-");
 
 					sb.Append (r);
 				}
 				sb.Append (" ");
-				bCount2 = 0;
+				byteCount = 0;
 			}
 
 			sb.Append("\",");
@@ -261,32 +261,32 @@ namespace DRAVOLIN.Networking {
 			sb.Append("\"GYROSCOPE\":\"");
 			// This assignment is overwritten inside the loop and has no effect.
 			count			= stGyro.Count;
-			bCount2			= 0;
+			byteCount		= 0;
 			UNI_Vector2		v2		= new UNI_Vector2();
 			foreach (KeyValuePair<int , List<Vector2>> pair in stGyro) {
 				count		= pair.Value.Count;
 				List<Vector2> lPos = pair.Value;
 				for (int i = 0; i < count; i++) {
 					v2.value		= lPos[i];
-					buffer[bCount2++] = v2.x0;
-					buffer[bCount2++] = v2.x1;
-					buffer[bCount2++] = v2.x2;
-					buffer[bCount2++] = v2.x3;
-					buffer[bCount2++] = v2.y0;
-					buffer[bCount2++] = v2.y1;
-					buffer[bCount2++] = v2.y2;
-					buffer[bCount2++] = v2.y3;
+					buffer[byteCount++] = v2.x0;
+					buffer[byteCount++] = v2.x1;
+					buffer[byteCount++] = v2.x2;
+					buffer[byteCount++] = v2.x3;
+					buffer[byteCount++] = v2.y0;
+					buffer[byteCount++] = v2.y1;
+					buffer[byteCount++] = v2.y2;
+					buffer[byteCount++] = v2.y3;
 				}
 				if (count != 0) {
 					// 8 bytes per gyro sample, for example 3 samples give 24 bytes and 32 Base64
 					// characters.
-					string		r = Convert.ToBase64String(buffer , 0 , bCount2);
+					string		r = Convert.ToBase64String(buffer , 0 , byteCount);
 					r = r.Replace ("=", string.Empty).Replace ("/", "_").Replace ("+", "-");
 
 					sb.Append (r);
 				}
 				sb.Append (" ");
-				bCount2 = 0;
+				byteCount = 0;
 			}
 
 			sb.Append("\",");
