@@ -259,8 +259,6 @@ namespace DRAVOLIN.Networking {
 			sb.Append("\",");
 
 			sb.Append("\"GYROSCOPE\":\"");
-			// This assignment is overwritten inside the loop and has no effect.
-			count			= stGyro.Count;
 			byteCount		= 0;
 			UNI_Vector2		v2		= new UNI_Vector2();
 			foreach (KeyValuePair<int , List<Vector2>> pair in stGyro) {
