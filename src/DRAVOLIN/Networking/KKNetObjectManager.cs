@@ -541,7 +541,7 @@ namespace DRAVOLIN.Networking
             poolRootTransform.SetParent(transform);
             // The pool root sits far below the manager and is inactive, so pooled instances
             // parented under it stay hidden and do not update.
-            poolRootTransform.transform.localPosition	= new Vector3(0.0f, transform.position.y - 40000.0f, 0.0f);
+            poolRootTransform.localPosition	= new Vector3(0.0f, transform.position.y - 40000.0f, 0.0f);
 
             poolRootTransform.gameObject.SetActive(false);
 
