@@ -297,7 +297,7 @@ namespace ELNOVIK.ExileSkies {
             yield return null;
             Vector3 shipPos = ship.transform.position;
             // Only layer 20 (mask 1048576) is searched.
-            int tars = Physics.OverlapSphereNonAlloc(shipPos, ship.MaxTargetingDistance, cols, 1048576);
+            int tars = Physics.OverlapSphereNonAlloc(shipPos, ship.MaxTargetingDistance, cols, 1 << (int)LAYER.HITZONE);
             targetsCount = 0;
             if (tars > 0) {
                 // If the scanning ship's own collider is among the hits, it is skipped and does
@@ -319,7 +319,7 @@ namespace ELNOVIK.ExileSkies {
                 yield return new WaitForSecondsRealtime(checkInterval);
                 yield return null;
                 Vector3 shipPos = ship.transform.position;
-                int tars = Physics.OverlapSphereNonAlloc(shipPos, ship.MaxTargetingDistance, cols, 1048576);
+                int tars = Physics.OverlapSphereNonAlloc(shipPos, ship.MaxTargetingDistance, cols, 1 << (int)LAYER.HITZONE);
                 targetsCount = 0;
                 // Every label is hidden first; TargetingTick shows again those that are on screen.
                 for (int i = 0; i < maxNearbyTargetsCount; i++) {
@@ -328,7 +328,7 @@ namespace ELNOVIK.ExileSkies {
                 Array.Clear(currentShipLevels, 0, 6);
                 // Mask 2048 is layer 11; a hit within 200 units ahead shows the fly-space limit
                 // message on every scan.
-                if (Physics.Raycast(shipPos, ship.transform.forward, 200f, 2048)) {
+                if (Physics.Raycast(shipPos, ship.transform.forward, 200f, 1 << (int)LAYER.LAND_BORDER)) {
                     Controller<UIController>.Instance.BattleUI.ShowInGameMessage("Reached limit of fly space.", 2f);
                 }
                 if (tars > 0) {
@@ -404,7 +404,7 @@ namespace ELNOVIK.ExileSkies {
                 Vector3 cannonPos = ship.GetGlobalPositionForWeapon(weaponIndex);
                 Vector3 cannonToTargetDir = mainTargetHitzone.GetGlobalPosition() - cannonPos;
                 float cannonToTargetDist = Vector3.Distance(cannonPos, mainTargetHitzone.GetGlobalPosition());
-                int num = Physics.RaycastNonAlloc(cannonPos, cannonToTargetDir, rayHits, cannonToTargetDist, 1024);
+                int num = Physics.RaycastNonAlloc(cannonPos, cannonToTargetDir, rayHits, cannonToTargetDist, 1 << (int)LAYER.LAND);
                 if (num != 0) {
                     hitChance = 0f;
                 }
@@ -584,7 +584,7 @@ namespace ELNOVIK.ExileSkies {
             Vector3 cannonPos = ship.GetGlobalPositionForWeapon(weaponIndex);
             Vector3 cannonToTargetDir = markPos - cannonPos;
             float cannonToTargetDist = Vector3.Distance(cannonPos, markPos);
-            int num = Physics.RaycastNonAlloc(cannonPos, cannonToTargetDir, rayHits, cannonToTargetDist, 1024);
+            int num = Physics.RaycastNonAlloc(cannonPos, cannonToTargetDir, rayHits, cannonToTargetDist, 1 << (int)LAYER.LAND);
             if (num != 0) {
                 hitChance = 0f;
             }

@@ -295,7 +295,7 @@ namespace ELNOVIK.ExileSkies
             if (consumeChecker)
             {
                 // Layer 21 only, in a 10-unit radius centred 3 units ahead of the ship.
-                var hitColliders = Physics.OverlapSphere(this.tutorialShip.transform.position + this.tutorialShip.transform.forward * 3, 10f, 1 << 21);
+                var hitColliders = Physics.OverlapSphere(this.tutorialShip.transform.position + this.tutorialShip.transform.forward * 3, 10f, 1 << (int)LAYER.ENERGY_SPHERE);
 
                 var len = hitColliders.Length;
                 for (int i = 0; i < len; i++)
