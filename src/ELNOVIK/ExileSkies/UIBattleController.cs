@@ -586,7 +586,7 @@ namespace ELNOVIK.ExileSkies
 
             if (Ship.IsBoostOverheated)
             {
-                ShowInGameMessage("Repair your engine before boosting it.", 2);
+                ShowInGameMessage(ESGameMessages.ERROR_BOOST_IS_OVERHEATED, 2);
                 return;
             }
 

@@ -329,7 +329,7 @@ namespace ELNOVIK.ExileSkies {
                 // Mask 2048 is layer 11; a hit within 200 units ahead shows the fly-space limit
                 // message on every scan.
                 if (Physics.Raycast(shipPos, ship.transform.forward, 200f, 1 << (int)LAYER.LAND_BORDER)) {
-                    Controller<UIController>.Instance.BattleUI.ShowInGameMessage("Reached limit of fly space.", 2f);
+                    Controller<UIController>.Instance.BattleUI.ShowInGameMessage(ESGameMessages.ERROR_REACHED_SPACE_BORDERS, 2f);
                 }
                 if (tars > 0) {
                     for (int i = tars - 1; i >= 0; i--) {
@@ -567,15 +567,15 @@ namespace ELNOVIK.ExileSkies {
         /// </summary>
         public void SendShootRequest() {
             if (Controller<UIController>.Instance.Ship.IsCannonReloading) {
-                Controller<UIController>.Instance.BattleUI.ShowInGameMessage("Cannon is reloading!", 2f);
+                Controller<UIController>.Instance.BattleUI.ShowInGameMessage(ESGameMessages.ERROR_CANNON_IS_RELOADING, 2f);
                 return;
             }
             if (mainTargetHitzone == null) {
-                Controller<UIController>.Instance.BattleUI.ShowInGameMessage("No valid target!", 2f);
+                Controller<UIController>.Instance.BattleUI.ShowInGameMessage(ESGameMessages.ERROR_NO_VALID_TARGET, 2f);
                 return;
             }
             if (isLockingOn) {
-                Controller<UIController>.Instance.BattleUI.ShowInGameMessage("Wait for your cannons to lock onto the target.", 2f);
+                Controller<UIController>.Instance.BattleUI.ShowInGameMessage(ESGameMessages.ERROR_LOOKING_IN_PROGRESS, 2f);
                 return;
             }
             Controller<ESAnalytics>.Instance.cannonClicks++;
@@ -591,7 +591,7 @@ namespace ELNOVIK.ExileSkies {
             if (hitChance > 0f)
                 Controller<UIController>.Instance.World.CompileShootMessage(ship, weaponIndex, mainTargetHitzone, hitChance);
             else {
-                Controller<UIController>.Instance.BattleUI.ShowInGameMessage("Target out of cannon shooting area.", 2f);
+                Controller<UIController>.Instance.BattleUI.ShowInGameMessage(ESGameMessages.ERROR_TARGET_OUT_OF_RANGE, 2f);
             }
         }
 
@@ -601,11 +601,11 @@ namespace ELNOVIK.ExileSkies {
         /// </summary>
         public void SendMissileRequest() {
             if (Controller<UIController>.Instance.Ship.IsMissileReloading) {
-                Controller<UIController>.Instance.BattleUI.ShowInGameMessage("Missile is reloading!", 2f);
+                Controller<UIController>.Instance.BattleUI.ShowInGameMessage(ESGameMessages.ERROR_MISSILE_IS_RELOADING, 2f);
                 return;
             }
             if (mainTargetHitzone == null) {
-                Controller<UIController>.Instance.BattleUI.ShowInGameMessage("No valid target!", 2f);
+                Controller<UIController>.Instance.BattleUI.ShowInGameMessage(ESGameMessages.ERROR_NO_VALID_TARGET, 2f);
                 return;
             }
             Controller<UIController>.Instance.World.CompileMissileLaunchMessage(mainTargetHitzone);
