@@ -192,7 +192,7 @@ namespace ELNOVIK.ExileSkies {
 					}
 				}
 				else if(ySwipe > 2.5f) {
-					var force = yDiff * ELNOVIK.ExileSkies.ApplicationController.YInvert * swipeMultiplier;
+					var force = yDiff * ApplicationController.YInvert * swipeMultiplier;
 
 					if((verSwipePower < 0 && force > 0) || (verSwipePower > 0 && force < 0))
 						verSwipePower = 0;

@@ -134,7 +134,7 @@ namespace ELNOVIK.ExileSkies {
 
 		public void Initialize()
 		{
-			Screen.sleepTimeout = UnityEngine.SleepTimeout.NeverSleep;
+			Screen.sleepTimeout = SleepTimeout.NeverSleep;
 
 			if (SystemInfo.supportsGyroscope) {
 				gyro = Input.gyro;

@@ -16,28 +16,28 @@ namespace ELNOVIK.ExileSkies
         #region PRIVATE VARIABLES
         [Space(5)]
         [Header("### HINT TEXT")]
-        [UnityEngine.SerializeField]
+        [SerializeField]
         private Text hintTextTitle;
-        [UnityEngine.SerializeField]
+        [SerializeField]
         private Text hintText;
-        [UnityEngine.SerializeField]
+        [SerializeField]
         [Range(1f, 10f)]
         private float hintTextRefreshRate = 5;
-        [UnityEngine.SerializeField]
+        [SerializeField]
         private string[] hintTitles = new string[0];
-        [UnityEngine.SerializeField]
+        [SerializeField]
         private string[] hintTexts = new string[0];
 
         [Space(5)]
         [Header("### Label Links ###")]
-        [UnityEngine.SerializeField]
+        [SerializeField]
         private Animator lobbyAnimator;
         #endregion
 
         #region INTERFACE VARIABLES
         [Space(5)]
         [Header("### Label Links ###")]
-        [UnityEngine.SerializeField]
+        [SerializeField]
         Text lastRoundScore;
         public Text LastRoundScore
         {
