@@ -241,8 +241,8 @@ namespace ELNOVIK.ExileSkies {
 			// Deactivating stops Update from overwriting these random steering values.
 			isActivated = false;
 
-			x = xRange.GetValueRange(-UnityEngine.Random.Range(0 - 0.65f, 0.65f));
-			y = yRange.GetValueRange(UnityEngine.Random.Range(0 - 0.4f, 0.4f));
+			x = xRange.GetValueRange(-UnityEngine.Random.Range(-0.65f, 0.65f));
+			y = yRange.GetValueRange(UnityEngine.Random.Range(-0.4f, 0.4f));
 		}
 	}
 }
