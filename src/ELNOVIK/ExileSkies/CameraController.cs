@@ -188,7 +188,7 @@ namespace ELNOVIK.ExileSkies {
 						this.swipeHorizontalAngleDisplacement += horSwipePower;
 					}
 					else {
-						horSwipePower = 0;;
+						horSwipePower = 0;
 					}
 				}
 				else if(ySwipe > 2.5f) {
@@ -235,7 +235,7 @@ namespace ELNOVIK.ExileSkies {
 			swipeVerticalAngleDisplacement = Mathf.Clamp(swipeVerticalAngleDisplacement, -90f, 90f);
 
 			yRot += swipeHorizontalAngleDisplacement;
-			xRot += swipeVerticalAngleDisplacement;;
+			xRot += swipeVerticalAngleDisplacement;
 
 			// Roll follows device tilt; RawY of 1 with maximumRollAngle 90 gives -90 degrees, plus
 			// any shake.
