@@ -297,7 +297,7 @@ namespace ELNOVIK.ExileSkies {
             yield return null;
             Vector3 shipPos = ship.transform.position;
             // Only layer 20 (mask 1048576) is searched.
-            int tars = Physics.OverlapSphereNonAlloc(shipPos, ship.MaxTargetingDistance, cols, 1048576);
+            int tars = Physics.OverlapSphereNonAlloc(shipPos, ship.MaxTargetingDistance, cols, 1 << (int)LAYER.HITZONE);
             targetsCount = 0;
             if (tars > 0) {
                 // If the scanning ship's own collider is among the hits, it is skipped and does
@@ -319,7 +319,7 @@ namespace ELNOVIK.ExileSkies {
                 yield return new WaitForSecondsRealtime(checkInterval);
                 yield return null;
                 Vector3 shipPos = ship.transform.position;
-                int tars = Physics.OverlapSphereNonAlloc(shipPos, ship.MaxTargetingDistance, cols, 1048576);
+                int tars = Physics.OverlapSphereNonAlloc(shipPos, ship.MaxTargetingDistance, cols, 1 << (int)LAYER.HITZONE);
                 targetsCount = 0;
                 // Every label is hidden first; TargetingTick shows again those that are on screen.
                 for (int i = 0; i < maxNearbyTargetsCount; i++) {
@@ -328,8 +328,8 @@ namespace ELNOVIK.ExileSkies {
                 Array.Clear(currentShipLevels, 0, 6);
                 // Mask 2048 is layer 11; a hit within 200 units ahead shows the fly-space limit
                 // message on every scan.
-                if (Physics.Raycast(shipPos, ship.transform.forward, 200f, 2048)) {
-                    Controller<UIController>.Instance.BattleUI.ShowInGameMessage("Reached limit of fly space.", 2f);
+                if (Physics.Raycast(shipPos, ship.transform.forward, 200f, 1 << (int)LAYER.LAND_BORDER)) {
+                    Controller<UIController>.Instance.BattleUI.ShowInGameMessage(ESGameMessages.ERROR_REACHED_SPACE_BORDERS, 2f);
                 }
                 if (tars > 0) {
                     for (int i = tars - 1; i >= 0; i--) {
@@ -404,7 +404,7 @@ namespace ELNOVIK.ExileSkies {
                 Vector3 cannonPos = ship.GetGlobalPositionForWeapon(weaponIndex);
                 Vector3 cannonToTargetDir = mainTargetHitzone.GetGlobalPosition() - cannonPos;
                 float cannonToTargetDist = Vector3.Distance(cannonPos, mainTargetHitzone.GetGlobalPosition());
-                int num = Physics.RaycastNonAlloc(cannonPos, cannonToTargetDir, rayHits, cannonToTargetDist, 1024);
+                int num = Physics.RaycastNonAlloc(cannonPos, cannonToTargetDir, rayHits, cannonToTargetDist, 1 << (int)LAYER.LAND);
                 if (num != 0) {
                     hitChance = 0f;
                 }
@@ -567,15 +567,15 @@ namespace ELNOVIK.ExileSkies {
         /// </summary>
         public void SendShootRequest() {
             if (Controller<UIController>.Instance.Ship.IsCannonReloading) {
-                Controller<UIController>.Instance.BattleUI.ShowInGameMessage("Cannon is reloading!", 2f);
+                Controller<UIController>.Instance.BattleUI.ShowInGameMessage(ESGameMessages.ERROR_CANNON_IS_RELOADING, 2f);
                 return;
             }
             if (mainTargetHitzone == null) {
-                Controller<UIController>.Instance.BattleUI.ShowInGameMessage("No valid target!", 2f);
+                Controller<UIController>.Instance.BattleUI.ShowInGameMessage(ESGameMessages.ERROR_NO_VALID_TARGET, 2f);
                 return;
             }
             if (isLockingOn) {
-                Controller<UIController>.Instance.BattleUI.ShowInGameMessage("Wait for your cannons to lock onto the target.", 2f);
+                Controller<UIController>.Instance.BattleUI.ShowInGameMessage(ESGameMessages.ERROR_LOOKING_IN_PROGRESS, 2f);
                 return;
             }
             Controller<ESAnalytics>.Instance.cannonClicks++;
@@ -584,14 +584,14 @@ namespace ELNOVIK.ExileSkies {
             Vector3 cannonPos = ship.GetGlobalPositionForWeapon(weaponIndex);
             Vector3 cannonToTargetDir = markPos - cannonPos;
             float cannonToTargetDist = Vector3.Distance(cannonPos, markPos);
-            int num = Physics.RaycastNonAlloc(cannonPos, cannonToTargetDir, rayHits, cannonToTargetDist, 1024);
+            int num = Physics.RaycastNonAlloc(cannonPos, cannonToTargetDir, rayHits, cannonToTargetDist, 1 << (int)LAYER.LAND);
             if (num != 0) {
                 hitChance = 0f;
             }
             if (hitChance > 0f)
                 Controller<UIController>.Instance.World.CompileShootMessage(ship, weaponIndex, mainTargetHitzone, hitChance);
             else {
-                Controller<UIController>.Instance.BattleUI.ShowInGameMessage("Target out of cannon shooting area.", 2f);
+                Controller<UIController>.Instance.BattleUI.ShowInGameMessage(ESGameMessages.ERROR_TARGET_OUT_OF_RANGE, 2f);
             }
         }
 
@@ -601,11 +601,11 @@ namespace ELNOVIK.ExileSkies {
         /// </summary>
         public void SendMissileRequest() {
             if (Controller<UIController>.Instance.Ship.IsMissileReloading) {
-                Controller<UIController>.Instance.BattleUI.ShowInGameMessage("Missile is reloading!", 2f);
+                Controller<UIController>.Instance.BattleUI.ShowInGameMessage(ESGameMessages.ERROR_MISSILE_IS_RELOADING, 2f);
                 return;
             }
             if (mainTargetHitzone == null) {
-                Controller<UIController>.Instance.BattleUI.ShowInGameMessage("No valid target!", 2f);
+                Controller<UIController>.Instance.BattleUI.ShowInGameMessage(ESGameMessages.ERROR_NO_VALID_TARGET, 2f);
                 return;
             }
             Controller<UIController>.Instance.World.CompileMissileLaunchMessage(mainTargetHitzone);
