@@ -575,7 +575,7 @@ namespace ELNOVIK.ExileSkies {
                 return;
             }
             if (isLockingOn) {
-                Controller<UIController>.Instance.BattleUI.ShowInGameMessage(ESGameMessages.ERROR_LOOKING_IN_PROGRESS, 2f);
+                Controller<UIController>.Instance.BattleUI.ShowInGameMessage(ESGameMessages.ERROR_LOCKING_IN_PROGRESS, 2f);
                 return;
             }
             Controller<ESAnalytics>.Instance.cannonClicks++;
