@@ -678,7 +678,7 @@ namespace ELNOVIK.ExileSkies {
                         ushort cannonChargeShipObjectId     = worker.ReadUInt16();
                         // A 1 means the cannon is reloading; the reload sound plays when reloading
                         // ends.
-                        bool   isOnCannonReload     = worker.ReadByte()   == 1 ? true : false;
+                        bool   isOnCannonReload     = worker.ReadByte()   == 1;
 
                         KKNetObject obj = objectManager.GetObjectByIdPassively(cannonChargeShipObjectId);
                         if (obj == null) {
@@ -701,7 +701,7 @@ namespace ELNOVIK.ExileSkies {
                         byte cannonIndex = worker.ReadByte();
                         ushort targetObjectId = worker.ReadUInt16();
                         byte weaponIndex = worker.ReadByte();
-                        bool isPenetrationHit = worker.ReadByte() == 1? true : false;
+                        bool isPenetrationHit = worker.ReadByte() == 1;
 
                         KKNetObject shooterObj = objectManager.GetObjectByIdPassively(shooterObjectId);
                         if (shooterObj == null) {
@@ -732,7 +732,7 @@ namespace ELNOVIK.ExileSkies {
                 case EXILE_SKIES_EVENT.MISSILE_RELOAD: { //other clients receive this
                         ushort shipObjectId     = worker.ReadUInt16();
                         //received by the player ship to alert it to the emptiness of the magazine, which may cause a visual cue
-                        bool   isOnMissileReload = worker.ReadByte() == 1 ? true : false;
+                        bool   isOnMissileReload = worker.ReadByte() == 1;
 
                         KKNetObject shipObject = objectManager.GetObjectByIdPassively(shipObjectId);
                         if (shipObject == null) {
@@ -821,7 +821,7 @@ namespace ELNOVIK.ExileSkies {
         /// </summary>
         private bool isMyShip(ushort objectId) {
             if (ship == null) return false;
-            return (ship.ObjectId == objectId) ? true : false;
+            return ship.ObjectId == objectId;
         }
 
         private IEnumerator DelayExecution(float delay, Action OnDelayComplete) {

@@ -435,7 +435,7 @@ namespace ELNOVIK.ExileSkies
 		public bool HasMultipleHitzones()
 		{
 			// True only when there are two or more hitzones.
-			return this.hitzoneController.Hitzones.Count > 1 ? true : false;
+			return this.hitzoneController.Hitzones.Count > 1;
 		}//fn HasMultipleHitzones
 
 		public void MarkForExplosionOnNextHit(EXILE_SKIES_DEATH_REASON reason)
@@ -639,7 +639,7 @@ namespace ELNOVIK.ExileSkies
 			// step would reach or pass this gap.
 			pitchRecov = Mathf.Abs(requestedPitch - localEuler);
 
-			bool increment = requestedPitch > localEuler ? true : false;
+			bool increment = requestedPitch > localEuler;
 			//pitch set
 			if (localEuler != requestedPitch)
 			{

@@ -232,7 +232,7 @@ namespace ELNOVIK.ExileSkies {
 		private void OnApplicationPause(bool pauseStatus)
 		{
 			if (SystemInfo.supportsGyroscope) {
-				Input.gyro.enabled = pauseStatus ? false : true;
+				Input.gyro.enabled = !pauseStatus;
 			}
 		}
 

@@ -393,7 +393,7 @@ namespace ELNOVIK.ExileSkies
             }
 
             int hpDiff = newHpValue - Ship.CurrentHPValue;
-            bool isTakingDamage = (hpDiff < 0) ? true : false;
+            bool isTakingDamage = hpDiff < 0;
 
             float currentHpPercentage = (float)Ship.CurrentHPValue / (float)Ship.MaxHP;
             float newHealthPercentage = (newHpValue == 0) ? 0 : ((float)newHpValue / (float)Ship.MaxHP);

@@ -87,7 +87,7 @@ namespace ELNOVIK.ExileSkies
         {
             Controller<SoundController>.Instance.PlayIntro();
             bool hasAgreed = File.Exists(Application.persistentDataPath + "/AGS/es_agreement2.txt");
-            bool isTutorialCompleted = PlayerPrefs.GetInt("CmpTut", 0) == 1 ? true : false;
+            bool isTutorialCompleted = PlayerPrefs.GetInt("CmpTut", 0) == 1;
 
             if (!hasAgreed)
             {

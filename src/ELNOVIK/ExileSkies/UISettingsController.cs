@@ -93,7 +93,7 @@ namespace ELNOVIK.ExileSkies {
             soundSFXVolume.value = ApplicationController.SFXVolume;
             vibrationToggle.isOn = ApplicationController.Vibration;
             // Only a YInvert of exactly -1 turns the toggle on; any other value leaves it off.
-            invertYToggle.isOn = (ApplicationController.YInvert == -1f) ? true : false;
+            invertYToggle.isOn = ApplicationController.YInvert == -1f;
         }
 
         /// <summary>

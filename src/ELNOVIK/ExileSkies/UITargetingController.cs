@@ -511,7 +511,7 @@ namespace ELNOVIK.ExileSkies {
                 selfTargetImage.gameObject.SetActive(false);
             }
             CheckMainTarget();
-            Controller<UIController>.Instance.BattleUI.OnTargetStateChange(hitChance > 0f && !isLockingOn ? true : false, mainTargetHitzone != null ? true : false);
+            Controller<UIController>.Instance.BattleUI.OnTargetStateChange(hitChance > 0f && !isLockingOn, mainTargetHitzone != null);
         }
 
         public void TutorialSelfTarget(Boolean isTargeted) {
